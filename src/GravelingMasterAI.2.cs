@@ -318,6 +318,7 @@ namespace Spectre.Enemy
                         scanContainer.transform.position = GrowthTiles[l].tile.Bounds.center;
                         scanContainer.transform.SetParent(RoundManager.Instance.mapPropsContainer.transform, true);
                         GrowthTiles[l].scanNodesContainer = scanContainer;
+                        indoorContainers.Add(scanContainer);
                     }
                     if (GrowthTiles[l].decalsContainer == null)//DECALS
                     {
@@ -325,6 +326,7 @@ namespace Spectre.Enemy
                         scanDecalContainer.transform.position = GrowthTiles[l].tile.Bounds.center;
                         scanDecalContainer.transform.SetParent(RoundManager.Instance.mapPropsContainer.transform, true);
                         GrowthTiles[l].decalsContainer = scanDecalContainer;
+                        indoorContainers.Add(scanDecalContainer);
                     }
 
                     // GetComponentsInChildren refills the shared particlesTempArray, including the
@@ -433,7 +435,7 @@ namespace Spectre.Enemy
                         // percent of the prefab's size.
                         GameObject gameObject9 = UnityEngine.Object.Instantiate<GameObject>(crackDecal, gameObject4.transform.position + Vector3.up * 0.35f, Quaternion.Euler(90f, UnityEngine.Random.Range(-360f, 360f), 0f), null);
                         gameObject9.transform.localScale *= UnityEngine.Random.Range(0.7f, 1f);
-                        gameObject9.transform.SetParent(GrowthTiles[l].scanNodesContainer.transform, true);
+                        gameObject9.transform.SetParent(GrowthTiles[l].decalsContainer.transform, true);
                         indoorDecals.Add(gameObject9);
                     }
                     
@@ -672,6 +674,13 @@ namespace Spectre.Enemy
                 {
                     useOutdoorPlantPositions = true;
                 }
+                // A caller's spot, such as a player's death spot, is searched around instead, so
+                // the plant grows there; TryGrowOutdoors passes zero for no spot.
+                if (posP != Vector3.zero)
+                {
+                    vector = posP;
+                    useOutdoorPlantPositions = false;
+                }
                 Vector3 vector3 = Vector3.zero;
                 Vector3 vector4 = Vector3.zero;
                 //limit the amount of attempts per interval so the ai doesn't lag
@@ -824,6 +833,161 @@ namespace Spectre.Enemy
                 plantAudio.Play();
             }
         }
+        /// <summary>
+        /// The first descendant of parent, not parent itself, whose GameObject has the tag, searched
+        /// depth first: a child's own children are searched before its next sibling.
+        /// </summary>
+        private Transform FindChildWithTag(string tag, Transform parent)
+        {
+            for (int i = 0; i < parent.childCount; i++)
+            {
+                Transform child = parent.GetChild(i);
+                if (child.gameObject.tag == tag)
+                {
+                    return child;
+                }
+                Transform found = FindChildWithTag(tag, child);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Runs on every peer except the owner and mirrors the plant the owner just grew, placed as
+        /// GrowInTiles (tileIndex of a growth tile) or GrowPlantAnywhere (tileIndex -1) placed it.
+        /// The owner sends its own tile index, so it only lands on the same tile while both peers
+        /// hold GrowthTiles in the same order, as the tile RPCs keep them.
+        /// </summary>
+        [Rpc(SendTo.NotMe)]
+        public void SyncSpawnPlantRpc(int plantIndex, int tileIndex, Vector3 position, Quaternion rotation, float sizeFactor, bool scanNode, bool decal)
+        {
+            if (tileIndex >= GrowthTiles.Count)
+            {
+                Debug.LogError($"Client sent tile index greater than GrowthTiles count! tile index: {tileIndex}");
+                return;
+            }
+            GameObject plant = Instantiate(plantPrefabs[plantIndex], position, rotation, null);
+            plant.transform.localScale = new Vector3(0.1f, 0.1f, 0.1f);
+            GameObject spores = Instantiate(gravelingSporesParticle, plant.transform.position + Vector3.up * 0.75f, Quaternion.identity, null);
+            spores.transform.localScale = Vector3.one;
+            // The grower puts scan nodes and cracks 0.35 above the spores, the crack flat with a
+            // random yaw at 70 to 100 percent of its size.
+            GameObject scanNodeObject = null;
+            GameObject decalObject = null;
+            if (scanNode)
+            {
+                scanNodeObject = Instantiate(scanNodePrefab, spores.transform.position + Vector3.up * 0.35f, Quaternion.identity, null);
+            }
+            if (decal)
+            {
+                decalObject = Instantiate(crackDecal, spores.transform.position + Vector3.up * 0.35f, Quaternion.Euler(90f, UnityEngine.Random.Range(-360f, 360f), 0f), null);
+                decalObject.transform.localScale *= UnityEngine.Random.Range(0.7f, 1f);
+            }
+            if (tileIndex >= 0)
+            {
+                TileWithGrowth growthTile = GrowthTiles[tileIndex];
+                growthTile.plantPositions.Add(position);
+                growthTile.plantsInTile++;
+                growthTile.lastPlantGrownPosition = position;
+                MakeTileContainer(ref growthTile.plantsContainer, "PlantsContainer", growthTile);
+                MakeTileContainer(ref growthTile.particlesContainer, "SporesContainer", growthTile);
+                MakeTileContainer(ref growthTile.scanNodesContainer, "ScanNodesContainer", growthTile);
+                MakeTileContainer(ref growthTile.decalsContainer, "DecalsContainer", growthTile);
+                indoorSpores.Add(spores);
+                spores.transform.SetParent(growthTile.particlesContainer.transform, true);
+                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", growthTile.tile.Bounds.center);
+                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", growthTile.tile.Bounds.size);
+                if (scanNodeObject != null)
+                {
+                    scanNodeObject.transform.SetParent(growthTile.scanNodesContainer.transform, true);
+                    indoorScanNodes.Add(scanNodeObject);
+                }
+                if (decalObject != null)
+                {
+                    decalObject.transform.SetParent(growthTile.decalsContainer.transform, true);
+                    indoorDecals.Add(decalObject);
+                }
+            }
+            else
+            {
+                outdoorPlants.Add(plant);
+                outdoorPlantPositions.Add(position);
+                outdoorSpore.Add(spores);
+                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", spores.transform.position);
+                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", new Vector3(100f, 100f, 100f));
+                if (scanNodeObject != null)
+                {
+                    outdoorScanNodes.Add(scanNodeObject);
+                }
+                if (decalObject != null)
+                {
+                    outdoorDecals.Add(decalObject);
+                }
+            }
+            QuickFinishGrowingPlant();
+            var (mesh_index, child_index) = plantBatchers[plantIndex].AddToBatchedChildren(plant.GetComponent<MeshFilter>(), true, tileIndex);
+            if (tileIndex < 0)
+            {
+                KeepTilesAligned(plantBatchers[plantIndex]);
+            }
+            growingPlant = (mesh_index, child_index, plantIndex);
+            recentPlantSizeTarget = sizeFactor * 7.75f;
+            growingRecentPlant = true;
+            recentPlantPosition = position;
+            plantAudio.transform.position = position;
+            plantAudio.pitch = UnityEngine.Random.Range(0.8f, 1.2f);
+            plantAudio.Play();
+        }
+
+        /// <summary>
+        /// Creates a tile's container at the tile's center under mapPropsContainer when it has none
+        /// yet, tracked in indoorContainers so OnDestroy removes it, as GrowInTiles does.
+        /// </summary>
+        private void MakeTileContainer(ref GameObject container, string containerName, TileWithGrowth growthTile)
+        {
+            if (container == null)
+            {
+                container = new GameObject(containerName);
+                container.transform.position = growthTile.tile.Bounds.center;
+                container.transform.SetParent(RoundManager.Instance.mapPropsContainer.transform, true);
+                indoorContainers.Add(container);
+            }
+        }
+
+        /// <summary>
+        /// Brings the plant still growing in its batcher straight to its full size, so a new plant
+        /// never leaves the previous one half grown. Does nothing when no plant is growing.
+        /// </summary>
+        private void QuickFinishGrowingPlant()
+        {
+            if (!growingRecentPlant)
+            {
+                return;
+            }
+            // growingPlant is (mesh index, child index, batcher index).
+            plantBatchers[growingPlant.Item3].SetSize(growingPlant.Item1, growingPlant.Item2, recentPlantSizeTarget);
+            growingRecentPlant = false;
+        }
+
+        /// <summary>
+        /// Keeps the batcher's per-plant tile record as long as its batchedPositions, so index i in
+        /// both names the same plant; a plant with no tile is recorded as -1.
+        /// </summary>
+        private void KeepTilesAligned(BatchAllMeshChildren batcher)
+        {
+            while (batcher.batchedTiles.Count < batcher.batchedPositions.Count)
+            {
+                batcher.batchedTiles.Add(-1);
+            }
+            if (batcher.batchedTiles.Count > batcher.batchedPositions.Count)
+            {
+                batcher.batchedTiles.RemoveRange(batcher.batchedPositions.Count, batcher.batchedTiles.Count - batcher.batchedPositions.Count);
+            }
+        }
+
         /// <summary>
         /// Runs on every peer except the caller, which has already cleared the flag itself. Only an
         /// index at or above GrowthTiles.Count is rejected and logged.

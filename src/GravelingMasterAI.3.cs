@@ -112,6 +112,56 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 }
 
     /// <summary>
+    /// The sending half of SyncAddInitialGrowthTileRpc, run by the owner from Start: it builds and
+    /// trims the two lists exactly as that RPC does, so the index it sends lands on the same tile
+    /// there. A room tile is picked when the room list has any; the tile starts with the no-plant
+    /// marker (0, -30, 0), so its first plant seeds from the tile's AINode or a random point.
+    /// </summary>
+    private void GetRandomTileToStart()
+    {
+        if (runtimeDungeon == null || runtimeDungeon.Generator.CurrentDungeon == null || runtimeDungeon.Generator.CurrentDungeon.AllTiles.Count <= 0)
+        {
+            global::UnityEngine.Debug.LogError("Graveling growth AI: Error! Found no dungeon when picking the starting tile");
+            return;
+        }
+        Dungeon dungeon = runtimeDungeon.Generator.CurrentDungeon;
+        List<Tile> list = new List<Tile>();
+        List<Tile> list2 = new List<Tile>();
+        for (int i = 0; i < dungeon.MainPathTiles.Count; i++)
+        {
+            if ((RoundManager.Instance.currentDungeonType == 4 && dungeon.AllTiles[i].Tags.Tags.Contains(CaveTileTag)) || dungeon.AllTiles[i].Tags.Tags.Contains(RoomTileTag))
+            {
+                list.Add(dungeon.AllTiles[i]);
+            }
+            else
+            {
+                list2.Add(dungeon.AllTiles[i]);
+            }
+        }
+        if (RoundManager.Instance.currentDungeonType == 0 || (RoundManager.Instance.currentDungeonType == 3 && list2[0] == RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon.MainPathTiles[0]))
+        {
+            list2.RemoveAt(0);
+        }
+        // The receiver drops the final main-path room only for a room pick, and refuses the sync when
+        // that empties its list, so here an emptied room list falls back to the other tiles.
+        if (list.Count > 0 && list[list.Count - 1] == dungeon.MainPathTiles[dungeon.MainPathTiles.Count - 1])
+        {
+            list.RemoveAt(list.Count - 1);
+        }
+        bool gotRoomTile = list.Count > 0;
+        List<Tile> candidates = gotRoomTile ? list : list2;
+        if (candidates.Count == 0)
+        {
+            global::UnityEngine.Debug.LogError("Graveling growth AI: Error! Found no main-path tile to start growing in");
+            return;
+        }
+        int tileAtIndex = growthRandom.Next(0, candidates.Count);
+        Vector3 doorPos = Vector3.zero + Vector3.down * 30f;
+        GrowthTiles.Add(new TileWithGrowth(candidates[tileAtIndex], TileCapacity, CaveTileTag, RoomTileTag, TunnelTileTag, doorPos));
+        SyncAddInitialGrowthTileRpc(tileAtIndex, doorPos, gotRoomTile);
+    }
+
+    /// <summary>
     /// Fisher-Yates shuffle in place: as n walks down from Length-1 to 1, each slot swaps with a
     /// random slot at or below it. The integer Random.Range excludes its max, hence n + 1. For a
     /// 3-element array, slot 2 swaps with one of 0..2, then slot 1 with one of 0..1. Arrays of
@@ -671,6 +721,131 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
             }
             ApplyExposure(outdoorExposure, inPlants, infected);
         }
+    }
+
+    /// <summary>
+    /// Does for an outdoor score what the All branch of InfectPlayers does indoors after its score:
+    /// the HUD warnings, the immunity and time-in-plants timers, and the roll that may infect an
+    /// uninfected local player standing in plants.
+    /// </summary>
+    private void ApplyExposure(float exposure, bool inPlants, bool infected)
+    {
+        float num2 = exposure;
+        if (num2 >= 1.5f && inPlants)
+        {
+            bool displayedWarning = false;
+            if (num2 >= 1.9f)
+            {
+                // As indoors, the timers grow only from the second qualifying check in a row.
+                if (stoodInWeedsLastCheck)
+                {
+                    localPlayerImmunityTimer += InfectIntervalTime;
+                    totalTimeSpentInPlants += InfectIntervalTime;
+                    if (StartOfRound.Instance.connectedPlayersAmount == 0)
+                    {
+                        displayedWarning = true;
+                        if (localPlayerImmunityTimer >= 7f && !infectionWarningDisplayed)
+                        {
+                            HUDManager.Instance.DisplayStatusEffect(healthWarning);
+                        }
+                        else if (!infectionWarningDisplayed)
+                        {
+                            HUDManager.Instance.DisplayStatusEffect(healthWarningFilter + Mathf.RoundToInt(Mathf.Lerp(0, 100, Mathf.Abs(localPlayerImmunityTimer - 7f) / 7f)) + healthWarningFilterSecondPart);
+                        }
+                    }
+                }
+                stoodInWeedsLastCheck = true;
+            }
+            if (!displayedWarning && !infectionWarningDisplayed)
+            {
+                HUDManager.Instance.DisplayStatusEffect(healthWarningOverwhelmed);
+            }
+        }
+        else if (stoodInWeedsLastCheck)
+        {
+            stoodInWeedsLastCheck = false;
+            if (infected)
+            {
+                totalTimeSpentInPlants = Mathf.Max(0f, totalTimeSpentInPlants - InfectIntervalTime * 0.25f);
+            }
+        }
+
+        if (!infected && inPlants)
+        {
+            PlayerControllerB pl = GameNetworkManager.Instance.localPlayerController;
+            if (pl.health == 100)
+            {
+                num2 *= 0.75f;
+            }
+            else if (pl.health <= 60)
+            {
+                num2 *= 1.2f;
+            }
+            if (pl.criticallyInjured && stoodInWeedsLastCheck && num2 >= 1.9f)
+            {
+                num2 *= 1.5f;
+            }
+            if ((StartOfRound.Instance.connectedPlayersAmount != 0 || localPlayerImmunityTimer >= 7f)
+                && (StartOfRound.Instance.connectedPlayersAmount <= 0 || localPlayerImmunityTimer > 4f)
+                && (UnityEngine.Random.Range(0f, 100f) < num2))
+            {
+                bool infectedSeverly = UnityEngine.Random.Range(0, 100) < severeInfectionChance;
+                bool sporeEmission = infectedSeverly || UnityEngine.Random.Range(0, 100) < sporeEmissionChance;
+
+                InfectPlayer(pl, infectedSeverly, sporeEmission);
+                InfectPlayerRpc((int)pl.playerClientId, infectedSeverly, sporeEmission);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Marks a player infected on this peer, with the flags the roll drew where the infection
+    /// began. It also makes what the cough needs: the player's face spores, and for the local
+    /// player a hidden back-flowers prop, since IncreaseBackFlowers builds that prop only for
+    /// the other players.
+    /// </summary>
+    public void InfectPlayer(PlayerControllerB player, bool severe, bool emitSpores)
+    {
+        PlayerInfection playerInfection = playerInfections[player.playerClientId];
+        // A player infected twice still counts once.
+        if (!playerInfection.infected)
+        {
+            playerInfection.infected = true;
+            numberOfInfected++;
+        }
+        playerInfection.emittingSpores = emitSpores;
+        // A severe infection always blooms on death; a mild one may still bloom once the meter
+        // passes 0.55.
+        if (severe)
+        {
+            playerInfection.bloomOnDeath = true;
+        }
+        if (playerInfection.faceSpores == null && faceSporesPrefab != null)
+        {
+            GameObject faceSpores = Instantiate(faceSporesPrefab, player.transform.position, Quaternion.identity, RoundManager.Instance.mapPropsContainer.transform);
+            playerInfection.faceSpores = faceSpores.GetComponent<global::UnityEngine.VFX.VisualEffect>();
+        }
+        if (player == GameNetworkManager.Instance.localPlayerController && playerInfection.backFlowers == null)
+        {
+            // The local player never sees their own flowers, so every renderer stays hidden.
+            playerInfection.backFlowers = Instantiate(backFlowersPrefab, null, true);
+            playerInfection.backFlowers.transform.SetParent(RoundManager.Instance.mapPropsContainer.transform);
+            playerInfection.backFlowerRenderers = playerInfection.backFlowers.GetComponentsInChildren<MeshRenderer>();
+            for (int i = 0; i < playerInfection.backFlowerRenderers.Length; i++)
+            {
+                playerInfection.backFlowerRenderers[i].enabled = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs on every peer except the one whose player was infected, which has already called
+    /// InfectPlayer with the same flags.
+    /// </summary>
+    [Rpc(SendTo.NotMe, RequireOwnership = false)]
+    public void InfectPlayerRpc(int playerId, bool severe, bool emitSpores)
+    {
+        InfectPlayer(StartOfRound.Instance.allPlayerScripts[playerId], severe, emitSpores);
     }
 
     /// <summary>

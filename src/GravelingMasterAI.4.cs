@@ -449,6 +449,76 @@ namespace Spectre.Enemy
         
 
         /// <summary>
+        /// Scores a point by its distance to the nearest vain shroud of the MoldSpreadManager that
+        /// GetOutdoorSpawnWeight found, loading the shroud cache on first use.
+        /// </summary>
+        private float VainShroudProximityWeight(Vector3 pos)
+        {
+            if (vainShroudPositions.Count == 0)
+            {
+                // Like the entrance cache, an empty cache searches again on the next call, so
+                // shrouds that grow later in the day are picked up.
+                for (int i = 0; i < moldManager.vainShrouds.Count; i++)
+                {
+                    if (moldManager.vainShrouds[i] != null)
+                    {
+                        vainShroudPositions.Add(moldManager.vainShrouds[i].transform.position);
+                    }
+                }
+                if (vainShroudPositions.Count == 0)
+                {
+                    return 1f;
+                }
+            }
+            float nearestSqr = float.MaxValue;
+            for (int i = 0; i < vainShroudPositions.Count; i++)
+            {
+                float distSqr = (pos - vainShroudPositions[i]).sqrMagnitude;
+                if (distSqr < nearestSqr) nearestSqr = distSqr;
+            }
+            // Same scale as the tree weight: a shroud 3 units away evaluates the curve at 0.09.
+            return vainShroudDistanceMultiplierCurve.Evaluate(nearestSqr / 100);
+        }
+
+        /// <summary>
+        /// Scores a point by its distance to the path from the outside main entrance to the ship,
+        /// so plants keep off the crew's main route. Without a cached path every point gets 1.
+        /// </summary>
+        private float PathWeight(Vector3 pos)
+        {
+            if (mainOutToShipCorners == null || mainOutToShipCorners.Length == 0)
+            {
+                return 1f;
+            }
+            // The nearest point of each segment is the projection of pos clamped to its ends. Example:
+            // a segment from (0, 0, 0) to (10, 0, 0) and pos (4, 0, 3) give (4, 0, 0), squared
+            // distance 9, so the curve is read at 0.09.
+            float nearestSqr = (pos - mainOutToShipCorners[0]).sqrMagnitude;
+            for (int i = 0; i < mainOutToShipCorners.Length - 1; i++)
+            {
+                Vector3 segment = mainOutToShipCorners[i + 1] - mainOutToShipCorners[i];
+                float t = 0f;
+                if (segment.sqrMagnitude > 0f)
+                {
+                    t = Mathf.Clamp01(Vector3.Dot(pos - mainOutToShipCorners[i], segment) / segment.sqrMagnitude);
+                }
+                float distSqr = (pos - (mainOutToShipCorners[i] + segment * t)).sqrMagnitude;
+                if (distSqr < nearestSqr) nearestSqr = distSqr;
+            }
+            // pathMinWeight keeps a spot on the path possible, just unlikely.
+            return Mathf.Max(pathMinWeight, pathDistanceMultiplierCurve.Evaluate(nearestSqr / 100));
+        }
+
+        /// <summary>
+        /// Scores a point by its distance to the ship's bounds; a point inside them is at distance 0.
+        /// </summary>
+        private float ShipProximityWeight(Vector3 pos)
+        {
+            Vector3 closest = StartOfRound.Instance.shipBounds.ClosestPoint(pos);
+            return shipDistanceMultiplierCurve.Evaluate((pos - closest).sqrMagnitude / 100);
+        }
+
+        /// <summary>
         /// Returns the growth multiplier for the ground under a point, judged by the tag of the
         /// collider the ray hits.
         /// </summary>

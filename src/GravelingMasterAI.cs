@@ -375,6 +375,90 @@ public partial class GravelingMasterAI : SpectreEnemyAI
     }
 
     /// <summary>
+    /// Called by the game every frame. The owner grows a plant every GrowthInterval seconds, every
+    /// peer checks its local player every InfectIntervalTime seconds, and the newest plant grows
+    /// toward its size. A copy that Start refused does nothing.
+    /// </summary>
+    public override void Update()
+    {
+        base.Update();
+        if (isEnemyDead)
+        {
+            return;
+        }
+
+        // Only the owner grows; the peers mirror each plant through SyncSpawnPlantRpc.
+        if (IsOwner)
+        {
+            spreadInterval += Time.deltaTime;
+            if (spreadInterval >= GrowthInterval)
+            {
+                spreadInterval = 0f;
+                switch (areaOfEffect)
+                {
+                    case GravelingGrowingArea.Interior:
+                        GrowPlantAnywhere(true, Vector3.zero);
+                        break;
+                    case GravelingGrowingArea.Exterior:
+                        TryGrowOutdoors();
+                        break;
+                    case GravelingGrowingArea.All:
+                        // With chanceOfSpawningInsideIfAll at 50, rolls 0 to 49 grow indoors.
+                        if (growthRandom.Next(0, 100) < chanceOfSpawningInsideIfAll)
+                        {
+                            GrowPlantAnywhere(true, Vector3.zero);
+                        }
+                        else
+                        {
+                            TryGrowOutdoors();
+                        }
+                        break;
+                }
+            }
+        }
+
+        infectInterval += Time.deltaTime;
+        if (infectInterval >= InfectIntervalTime)
+        {
+            infectInterval = 0f;
+            InfectPlayers();
+            // Only this peer knows how its local player's infection progresses, so it raises the
+            // meter and tells the peers. Example: speed 0.25, a curve giving 1 at this health and
+            // an interval of 1 second add 0.25 a check, so the meter passes a tenth every check or
+            // two.
+            PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
+            PlayerInfection localPlayerInfection = playerInfections[player.playerClientId];
+            if (localPlayerInfection.infected)
+            {
+                float previousMeter = localPlayerInfection.infectionMeter;
+                localPlayerInfection.infectionMeter = Mathf.Min(1f, previousMeter + InfectionSpeedMultiplier * infectionRateOnHealthCurve.Evaluate(player.health) * InfectIntervalTime);
+                if (localPlayerInfection.infectionMeter > 0.55f)
+                {
+                    localPlayerInfection.bloomOnDeath = true;
+                }
+                if (Mathf.FloorToInt(localPlayerInfection.infectionMeter * 10f) > Mathf.FloorToInt(previousMeter * 10f))
+                {
+                    IncreaseBackFlowersRpc((int)player.playerClientId, localPlayerInfection.infectionMeter);
+                }
+            }
+        }
+
+        // The newest plant grows at its target size per GrowthInterval, so it reaches that size
+        // within one interval, before the next plant would finish it at once. Example: a target
+        // of 9.3 and an interval of 3 grow 3.1 a second.
+        if (growingRecentPlant)
+        {
+            BatchAllMeshChildren batcher = plantBatchers[growingPlant.Item3];
+            float size = Mathf.MoveTowards(batcher.GetSize(growingPlant.Item1, growingPlant.Item2), recentPlantSizeTarget, recentPlantSizeTarget / GrowthInterval * Time.deltaTime);
+            batcher.SetSize(growingPlant.Item1, growingPlant.Item2, size);
+            if (size == recentPlantSizeTarget)
+            {
+                growingRecentPlant = false;
+            }
+        }
+    }
+
+    /// <summary>
     /// Returns true when pos lies within margin of the closest point on the vehicle's bounds
     /// collider. Squared distances are compared, so the default margin of 1.5 gives a limit of
     /// 2.25. A point inside the collider is its own closest point and counts as on the vehicle. The
@@ -674,6 +758,34 @@ public partial class GravelingMasterAI : SpectreEnemyAI
         SyncBurstFromPlayerRpc((int)GameNetworkManager.Instance.localPlayerController.playerClientId, player.transform.position, player.transform.eulerAngles);
     }
 
+
+    /// <summary>
+    /// Bursts the bloom from a dead player on this peer: only the server spawns the bloom enemy,
+    /// at the death position and rotation, and every peer plays the bloom music there.
+    /// </summary>
+    private void BurstFromPlayer(PlayerControllerB player, Vector3 position, Vector3 eulerAngles)
+    {
+        if (IsServer)
+        {
+            GameObject bloom = Instantiate(bloomEnemyPrefab, position, Quaternion.Euler(eulerAngles), null);
+            bloomEnemies[player.playerClientId] = bloom.GetComponent<GravelingBloomAI>();
+        }
+        bloomMusic.transform.position = position;
+        bloomMusic.Play();
+        timeLastMusicPlayed = Time.realtimeSinceStartup;
+    }
+
+    /// <summary>
+    /// Runs on every peer except the dying player's, which has already cleared the record and
+    /// burst itself in OnLocalPlayerDie.
+    /// </summary>
+    [Rpc(SendTo.NotMe, RequireOwnership = false)]
+    public void SyncBurstFromPlayerRpc(int playerId, Vector3 position, Vector3 eulerAngles)
+    {
+        playerInfections[playerId].infected = false;
+        numberOfInfected--;
+        BurstFromPlayer(StartOfRound.Instance.allPlayerScripts[playerId], position, eulerAngles);
+    }
 
     /// <summary>
     /// Coughs spores from the local player when they speak while infected. It needs both prefabs

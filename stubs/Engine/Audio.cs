@@ -1,0 +1,31 @@
+// Stands in for Unity's AudioClip and AudioSource: no sound, only the state callers read back.
+namespace UnityEngine
+{
+    public class AudioClip : Object
+    {
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1f;
+        public float pitch = 1f;
+
+        public bool isPlaying { get; private set; }
+
+        public void Play()
+        {
+            isPlaying = true;
+        }
+
+        public void Stop()
+        {
+            isPlaying = false;
+        }
+
+        // A one-shot overlays the source's own clip and leaves its playing state alone here.
+        public void PlayOneShot(AudioClip clip)
+        {
+        }
+    }
+}

@@ -1,0 +1,164 @@
+// Stands in for Unity's Object.Instantiate: copies a GameObject hierarchy (or a component's
+// hierarchy), and points references inside the copy at the copied objects, as Unity does.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public partial class Object
+    {
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = CloneOf(original, out Transform root);
+            if (root != null)
+            {
+                root.SetParent(parent, false);
+                root.position = position;
+                root.rotation = rotation;
+            }
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            return Instantiate(original, position, rotation, null);
+        }
+
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            Transform source = RootTransformOf(original);
+            T copy = CloneOf(original, out Transform root);
+            if (root != null)
+            {
+                if (instantiateInWorldSpace)
+                {
+                    // The copy starts at the original's world pose, then keeps it under the parent.
+                    root.localPosition = source.position;
+                    root.localRotation = source.rotation;
+                    root.localScale = source.lossyScale;
+                    root.SetParent(parent, true);
+                }
+                else
+                {
+                    root.SetParent(parent, false);
+                }
+            }
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            return Instantiate(original, null, true);
+        }
+
+        private static Transform RootTransformOf(Object original)
+        {
+            if (original is GameObject go)
+            {
+                return go.transform;
+            }
+            return original is Component c ? c.transform : null;
+        }
+
+        // Returns the copy of original; root is the copied hierarchy's root (null for plain assets).
+        private static T CloneOf<T>(T original, out Transform root) where T : Object
+        {
+            if (IsNull(original))
+            {
+                throw new ArgumentException("The Object you want to instantiate is null.");
+            }
+            GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
+            if (sourceGo == null)
+            {
+                root = null;
+                Object asset = original.CloneShallow();
+                asset.name = original.name + "(Clone)";
+                return (T)asset;
+            }
+            Dictionary<Object, Object> map = new Dictionary<Object, Object>();
+            List<Component> copies = new List<Component>();
+            GameObject copyGo = CopyTree(sourceGo, map, copies);
+            copyGo.name = sourceGo.name + "(Clone)";
+            foreach (Component c in copies)
+            {
+                RemapFields(c, map);
+            }
+            root = copyGo.transform;
+            return (T)map[original];
+        }
+
+        private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map, List<Component> copies)
+        {
+            GameObject copy = new GameObject(source.name);
+            copy.tag = source.tag;
+            copy.layer = source.layer;
+            copy.SetActive(source.activeSelf);
+            Transform from = source.transform;
+            copy.transform.localPosition = from.localPosition;
+            copy.transform.localRotation = from.localRotation;
+            copy.transform.localScale = from.localScale;
+            map[source] = copy;
+            map[from] = copy.transform;
+            foreach (Component c in source.components)
+            {
+                if (c is Transform)
+                {
+                    continue;
+                }
+                Component clone = (Component)c.CloneShallow();
+                copy.Attach(clone);
+                map[c] = clone;
+                copies.Add(clone);
+            }
+            foreach (Transform child in from)
+            {
+                GameObject childCopy = CopyTree(child.gameObject, map, copies);
+                childCopy.transform.SetParent(copy.transform, false);
+            }
+            return copy;
+        }
+
+        // One level deep: Object fields, and arrays and lists (copied so the clone owns them).
+        private static void RemapFields(Component clone, Dictionary<Object, Object> map)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = clone.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(flags))
+                {
+                    object value = f.GetValue(clone);
+                    if (value is Object o)
+                    {
+                        if (map.TryGetValue(o, out Object mapped))
+                        {
+                            f.SetValue(clone, mapped);
+                        }
+                    }
+                    else if (value is Array array)
+                    {
+                        Array copy = (Array)array.Clone();
+                        for (int i = 0; i < copy.Length; i++)
+                        {
+                            if (copy.GetValue(i) is Object element && map.TryGetValue(element, out Object mappedElement))
+                            {
+                                copy.SetValue(mappedElement, i);
+                            }
+                        }
+                        f.SetValue(clone, copy);
+                    }
+                    else if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))
+                    {
+                        IList copy = (IList)Activator.CreateInstance(value.GetType());
+                        foreach (object item in list)
+                        {
+                            copy.Add(item is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : item);
+                        }
+                        f.SetValue(clone, copy);
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stands in for the render pipeline's post-processing Volume: only the values callers set.
+using UnityEngine;
+
+namespace UnityEngine.Rendering
+{
+    public class Volume : Behaviour
+    {
+        public float priority;
+        public bool isGlobal;
+        public float weight = 1f;
+    }
+}
