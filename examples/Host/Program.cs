@@ -74,10 +74,14 @@ void Report()
                 break;
         }
     }
+    // The HUD repeats a warning on every check while it holds; a text is printed when it changes.
     var texts = HUDManager.Instance.statusEffectTexts;
     for (; hudSeen < texts.Count; hudSeen++)
     {
-        Console.WriteLine($"hud: {texts[hudSeen].Replace("\n", " / ")}");
+        if (hudSeen == 0 || texts[hudSeen] != texts[hudSeen - 1])
+        {
+            Console.WriteLine($"hud: {texts[hudSeen].Replace("\n", " ")}");
+        }
     }
 }
 

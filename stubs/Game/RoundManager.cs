@@ -1,7 +1,7 @@
 // Stands in for the game's RoundManager: level-wide fields the host sets, the main entrance lookup, and
 // the nav mesh helpers, which really sample UnityEngine.AI.NavMesh and draw from the generator they
 // are handed so peers sharing a seed pick the same points.
-using System;
+
 using DunGen;
 using Unity.Netcode;
 using UnityEngine;
@@ -63,12 +63,12 @@ public class RoundManager : NetworkBehaviour
     }
 
     // A random point in a box of half-size radius around pos (height scaled by verticalScale), snapped
-    // to the nav mesh within radius. Vector3.zero when no nav mesh is that close. layerMask is a
+    // to the nav mesh within the box's reach. Vector3.zero when no nav mesh is that close. layerMask is a
     // physics mask the callers pass along; the sampling itself takes every area.
     public Vector3 GetRandomNavMeshPositionInBoxPredictable(Vector3 pos, float radius, NavMeshHit navHit, System.Random randomSeed, int layerMask = -1, float verticalScale = 1f)
     {
         Vector3 point = RandomPointInBox(pos, radius, randomSeed, verticalScale);
-        if (NavMesh.SamplePosition(point, out navHit, radius, NavMesh.AllAreas))
+        if (NavMesh.SamplePosition(point, out navHit, Reach(radius, verticalScale), NavMesh.AllAreas))
         {
             return navHit.position;
         }
@@ -84,7 +84,7 @@ public class RoundManager : NetworkBehaviour
         point.x = Mathf.Clamp(point.x, minX, maxX);
         point.y = Mathf.Clamp(point.y, minY, maxY);
         point.z = Mathf.Clamp(point.z, minZ, maxZ);
-        if (!NavMesh.SamplePosition(point, out navHit, radius, NavMesh.AllAreas))
+        if (!NavMesh.SamplePosition(point, out navHit, Reach(radius, verticalScale), NavMesh.AllAreas))
         {
             return Vector3.zero;
         }
@@ -100,14 +100,17 @@ public class RoundManager : NetworkBehaviour
     // generator advances alike.
     private static Vector3 RandomPointInBox(Vector3 center, float radius, System.Random random, float verticalScale)
     {
-        if (random == null)
-        {
-            throw new ArgumentNullException(nameof(random), "The nav mesh helpers need the caller's seeded generator.");
-        }
         float x = NextSigned(random) * radius;
         float y = NextSigned(random) * radius * verticalScale;
         float z = NextSigned(random) * radius;
         return center + new Vector3(x, y, z);
+    }
+
+    // A box stretched upward by verticalScale reaches that much further for the nav mesh too, so a
+    // point drawn high in it still finds the floor below.
+    private static float Reach(float radius, float verticalScale)
+    {
+        return radius * Mathf.Max(1f, verticalScale);
     }
 
     // Uniform in [-1, 1).
