@@ -113,8 +113,9 @@ void WalkIntoGrowth()
     }
 }
 
-Run(20f);
+Run(180f);
 level.Deliver("InfectPlayerRpc", (int)remote.playerClientId, true, true);
+Console.WriteLine($"infection: {enemy.playerInfections[remote.playerClientId].infected} for Player{remote.playerClientId}, sent by the peer; infected here: {enemy.numberOfInfected}");
 level.Deliver("IncreaseBackFlowersRpc", (int)remote.playerClientId, 0.6f);
 Console.WriteLine($"back flowers: Player{remote.playerClientId} meter {enemy.playerInfections[remote.playerClientId].infectionMeter:F2}, shown {enemy.playerInfections[remote.playerClientId].backFlowerRenderers.Count(r => r.enabled)}");
 Report();
