@@ -120,7 +120,7 @@ namespace UnityEngine
             return copy;
         }
 
-        // One level deep: Object fields, and arrays and lists (copied so the clone owns them).
+        // One level deep: Object fields, and arrays, lists and dictionaries (copied so the clone owns them).
         private static void RemapFields(Component clone, Dictionary<Object, Object> map)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
@@ -154,6 +154,16 @@ namespace UnityEngine
                         foreach (object item in list)
                         {
                             copy.Add(item is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : item);
+                        }
+                        f.SetValue(clone, copy);
+                    }
+                    else if (value is IDictionary dictionary && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>))
+                    {
+                        // Such as a VisualEffect's properties: each copy keeps its own values.
+                        IDictionary copy = (IDictionary)Activator.CreateInstance(value.GetType());
+                        foreach (DictionaryEntry entry in dictionary)
+                        {
+                            copy.Add(entry.Key, entry.Value);
                         }
                         f.SetValue(clone, copy);
                     }
