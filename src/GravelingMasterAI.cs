@@ -423,12 +423,12 @@ public partial class GravelingMasterAI : SpectreEnemyAI
             infectInterval = 0f;
             InfectPlayers();
             // Only this peer knows how its local player's infection progresses, so it raises the
-            // meter of a living player and tells the peers. Example: speed 0.25, a curve giving 1 at this health and
+            // meter and tells the peers. Example: speed 0.25, a curve giving 1 at this health and
             // an interval of 1 second add 0.25 a check, so the meter passes a tenth every check or
             // two.
             PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
             PlayerInfection localPlayerInfection = playerInfections[player.playerClientId];
-            if (localPlayerInfection.infected && !player.isPlayerDead)
+            if (localPlayerInfection.infected)
             {
                 float previousMeter = localPlayerInfection.infectionMeter;
                 localPlayerInfection.infectionMeter = Mathf.Min(1f, previousMeter + InfectionSpeedMultiplier * infectionRateOnHealthCurve.Evaluate(player.health) * InfectIntervalTime);
