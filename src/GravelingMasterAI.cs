@@ -423,9 +423,9 @@ public partial class GravelingMasterAI : SpectreEnemyAI
             infectInterval = 0f;
             InfectPlayers();
             // Only this peer knows how its local player's infection progresses, so it raises the
-            // meter and tells the peers. Example: speed 0.25, a curve giving 1 at this health and
-            // an interval of 1 second add 0.25 a check, so the meter passes a tenth every check or
-            // two.
+            // meter and tells the peers each time it passes another tenth. Example: speed 0.25, a
+            // curve giving 1 at this health and an interval of 1 second add 0.25 a check, so the
+            // meter goes 0.25, 0.5, 0.75, 1 and each of those four checks sends it once.
             PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
             PlayerInfection localPlayerInfection = playerInfections[player.playerClientId];
             if (localPlayerInfection.infected)
