@@ -1,6 +1,5 @@
 // Stands in for Unity's AnimationCurve: straight lines between keys (Unity uses tangents),
 // end values held outside the keys.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -36,8 +35,6 @@ namespace UnityEngine
                 sorted.Sort((a, b) => a.time.CompareTo(b.time));
             }
         }
-
-        public int length => sorted.Count;
 
         public int AddKey(float time, float value)
         {

@@ -48,9 +48,4 @@ namespace UnityEngine
             this.height = height;
         }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute
-    {
-    }
 }

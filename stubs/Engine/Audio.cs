@@ -7,7 +7,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
         public float volume = 1f;
         public float pitch = 1f;
 
@@ -21,11 +20,6 @@ namespace UnityEngine
         public void Stop()
         {
             isPlaying = false;
-        }
-
-        // A one-shot overlays the source's own clip and leaves its playing state alone here.
-        public void PlayOneShot(AudioClip clip)
-        {
         }
     }
 }

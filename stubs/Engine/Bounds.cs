@@ -37,43 +37,15 @@ namespace UnityEngine
             return new Vector3(Mathf.Clamp(point.x, lo.x, hi.x), Mathf.Clamp(point.y, lo.y, hi.y), Mathf.Clamp(point.z, lo.z, hi.z));
         }
 
-        public float SqrDistance(Vector3 point)
-        {
-            return (ClosestPoint(point) - point).sqrMagnitude;
-        }
-
         public void Encapsulate(Vector3 point)
         {
             SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        }
-
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
-        }
-
-        public void Expand(float amount)
-        {
-            extents += new Vector3(amount, amount, amount) * 0.5f;
         }
 
         private void SetMinMax(Vector3 lo, Vector3 hi)
         {
             extents = (hi - lo) * 0.5f;
             center = lo + extents;
-        }
-
-        // Slab test; a ray starting inside reports distance 0.
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            if (Slab.Intersect(min, max, ray.origin, ray.direction, out float enter, out float exit, out int _) && exit >= 0f)
-            {
-                distance = Math.Max(enter, 0f);
-                return true;
-            }
-            distance = 0f;
-            return false;
         }
 
         public override string ToString()

@@ -1,14 +1,12 @@
 // Stands in for Unity's Collider and BoxCollider. A box is oriented: it follows its transform's
 // rotation, position and scale, and rays are tested in its local space.
-using System;
 
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public class Collider : Component

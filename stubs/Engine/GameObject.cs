@@ -17,10 +17,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -103,13 +99,6 @@ namespace UnityEngine
                 }
             }
             return found.ToArray();
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            List<T> found = new List<T>();
-            GetComponentsInChildren(false, found);
-            return found.Count > 0 ? found[0] : default(T);
         }
 
         // Like Unity, the plain overloads skip inactive GameObjects.

@@ -21,11 +21,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return Instantiate(original, position, rotation, null);
-        }
-
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
             Transform source = RootTransformOf(original);
@@ -48,11 +43,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Instantiate(original, null, true);
-        }
-
         private static Transform RootTransformOf(Object original)
         {
             if (original is GameObject go)
@@ -65,10 +55,6 @@ namespace UnityEngine
         // Returns the copy of original; root is the copied hierarchy's root (null for plain assets).
         private static T CloneOf<T>(T original, out Transform root) where T : Object
         {
-            if (IsNull(original))
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
             GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
             if (sourceGo == null)
             {

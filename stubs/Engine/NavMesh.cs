@@ -1,15 +1,12 @@
 // Stands in for Unity's navigation mesh: the host lays walkable boxes, and sampling returns the
 // nearest point inside them. Paths are straight lines between two walkable ends.
-using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus
     {
         PathComplete,
-        PathPartial,
         PathInvalid
     }
 
@@ -34,11 +31,6 @@ namespace UnityEngine.AI
         }
 
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public void ClearCorners()
-        {
-            points = new Vector3[0];
-        }
     }
 
     public static class NavMesh
@@ -87,10 +79,6 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            if (path == null)
-            {
-                throw new ArgumentNullException(nameof(path));
-            }
             if (SamplePosition(sourcePosition, out NavMeshHit start, EndTolerance, areaMask)
                 && SamplePosition(targetPosition, out NavMeshHit end, EndTolerance, areaMask))
             {
@@ -112,9 +100,6 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public int areaMask = NavMesh.AllAreas;
-        public float speed = 3.5f;
-
-        public Vector3 destination { get; private set; }
 
         public bool isOnNavMesh
         {
@@ -128,17 +113,6 @@ namespace UnityEngine.AI
                 return false;
             }
             transform.position = hit.position;
-            return true;
-        }
-
-        // Nothing moves the agent here; it only remembers the goal, refused when off the navmesh.
-        public bool SetDestination(Vector3 target)
-        {
-            if (!isOnNavMesh || !NavMesh.SampleNear(target, areaMask, out NavMeshHit hit))
-            {
-                return false;
-            }
-            destination = hit.position;
             return true;
         }
     }

@@ -16,10 +16,7 @@ namespace Unity.Netcode
         NotOwner,
         Server,
         NotServer,
-        NotMe,
-        Me,
-        Everyone,
-        ClientsAndHost
+        NotMe
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -58,8 +55,6 @@ namespace Unity.Netcode
 
         public bool IsHost { get; set; }
 
-        public bool IsClient { get; set; }
-
         public ulong LocalClientId { get; set; }
 
         // Every RPC called on this peer, in call order; the host delivers and clears them.
@@ -90,10 +85,6 @@ namespace Unity.Netcode
                 }
             }
             NetworkManager manager = Singleton;
-            if (ReferenceEquals(manager, null))
-            {
-                throw new InvalidOperationException("RPC " + method + " called with no NetworkManager.Singleton set");
-            }
             SendTo target = FindRpc(behaviour.GetType(), method, args).GetCustomAttribute<RpcAttribute>().Target;
             manager.Outbox.Add(new RpcMessage { Behaviour = behaviour, Method = method, Args = args, Target = target });
             switch (target)
@@ -117,10 +108,6 @@ namespace Unity.Netcode
         // recorded as usual. This manager is the Singleton for the duration, so the call sees this peer.
         public void Deliver(NetworkBehaviour behaviour, string method, params object[] args)
         {
-            if (args == null)
-            {
-                args = new object[0];
-            }
             MethodInfo info = FindRpc(behaviour.GetType(), method, args);
             NetworkManager previous = Singleton;
             Singleton = this;
@@ -145,7 +132,7 @@ namespace Unity.Netcode
 
         private static MethodInfo FindRpc(Type type, string method, object[] args)
         {
-            int count = args == null ? 0 : args.Length;
+            int count = args.Length;
             lock (rpcMethods)
             {
                 if (rpcMethods.TryGetValue((type, method, count), out MethodInfo cached))
@@ -175,13 +162,9 @@ namespace Unity.Netcode
     {
         public bool IsServer => !ReferenceEquals(NetworkManager.Singleton, null) && NetworkManager.Singleton.IsServer;
 
-        public bool IsHost => !ReferenceEquals(NetworkManager.Singleton, null) && NetworkManager.Singleton.IsHost;
-
         public bool IsOwner => !ReferenceEquals(NetworkManager.Singleton, null)
             && OwnerClientId == NetworkManager.Singleton.LocalClientId;
 
         public ulong OwnerClientId { get; set; }
-
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
     }
 }

@@ -21,11 +21,6 @@ namespace UnityEngine.Events
             listeners.Remove(call);
         }
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         public void Invoke(T0 arg0)
         {
             // A copy, so a listener may remove itself while the event runs.
@@ -48,11 +43,6 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0, T1> call)
         {
             listeners.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
         }
 
         public void Invoke(T0 arg0, T1 arg1)

@@ -1,6 +1,5 @@
 // Stands in for Unity's VFX Graph component: exposed properties are stored, Play is counted.
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace UnityEngine.VFX
 {
@@ -20,11 +19,6 @@ namespace UnityEngine.VFX
         public float GetFloat(string name)
         {
             return floats.TryGetValue(name, out float value) ? value : 0f;
-        }
-
-        public bool HasFloat(string name)
-        {
-            return floats.ContainsKey(name);
         }
 
         public void SetVector3(string name, Vector3 value)

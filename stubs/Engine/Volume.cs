@@ -1,5 +1,4 @@
 // Stands in for the render pipeline's post-processing Volume: only the values callers set.
-using UnityEngine;
 
 namespace UnityEngine.Rendering
 {
@@ -7,6 +6,5 @@ namespace UnityEngine.Rendering
     {
         public float priority;
         public bool isGlobal;
-        public float weight = 1f;
     }
 }
