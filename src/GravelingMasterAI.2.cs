@@ -873,6 +873,7 @@ namespace Spectre.Enemy
             plant.transform.localScale = new Vector3(0.1f, 0.1f, 0.1f);
             GameObject spores = Instantiate(gravelingSporesParticle, plant.transform.position + Vector3.up * 0.75f, Quaternion.identity, null);
             spores.transform.localScale = Vector3.one;
+            VisualEffect sporesEffect = spores.GetComponent<VisualEffect>();
             // The grower puts scan nodes and cracks 0.35 above the spores, the crack flat with a
             // random yaw at 70 to 100 percent of its size.
             GameObject scanNodeObject = null;
@@ -898,8 +899,8 @@ namespace Spectre.Enemy
                 MakeTileContainer(ref growthTile.decalsContainer, "DecalsContainer", growthTile);
                 indoorSpores.Add(spores);
                 spores.transform.SetParent(growthTile.particlesContainer.transform, true);
-                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", growthTile.tile.Bounds.center);
-                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", growthTile.tile.Bounds.size);
+                sporesEffect.SetVector3("RoomBoundsCenter", growthTile.tile.Bounds.center);
+                sporesEffect.SetVector3("RoomBoundsSize", growthTile.tile.Bounds.size);
                 if (scanNodeObject != null)
                 {
                     scanNodeObject.transform.SetParent(growthTile.scanNodesContainer.transform, true);
@@ -916,8 +917,8 @@ namespace Spectre.Enemy
                 outdoorPlants.Add(plant);
                 outdoorPlantPositions.Add(position);
                 outdoorSpore.Add(spores);
-                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", spores.transform.position);
-                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", new Vector3(100f, 100f, 100f));
+                sporesEffect.SetVector3("RoomBoundsCenter", spores.transform.position);
+                sporesEffect.SetVector3("RoomBoundsSize", new Vector3(100f, 100f, 100f));
                 if (scanNodeObject != null)
                 {
                     outdoorScanNodes.Add(scanNodeObject);

@@ -1,5 +1,6 @@
 // Stands in for Unity's Object.Destroy: immediate here (Unity waits for the end of the frame),
-// with OnDisable/OnDestroy found by reflection the way Unity's messages are.
+// with OnDisable/OnDestroy found by reflection the way Unity's messages are. The mod and the host
+// only ever destroy GameObjects, so that is the one kind handled.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -15,26 +16,7 @@ namespace UnityEngine
             {
                 return;
             }
-            if (obj is GameObject go)
-            {
-                DestroyGameObject(go);
-            }
-            else if (obj is Transform t)
-            {
-                Debug.LogError("Destroying the transform component is not allowed; destroy its GameObject " + t.name);
-            }
-            else if (obj is Component c)
-            {
-                DestroyComponent(c);
-            }
-            else
-            {
-                obj.destroyed = true;
-            }
-        }
-
-        private static void DestroyGameObject(GameObject root)
-        {
+            GameObject root = (GameObject)obj;
             List<GameObject> tree = new List<GameObject>();
             root.CollectTree(tree);
             // Active states are read before anything is marked, so OnDisable sees what was true.
@@ -61,44 +43,18 @@ namespace UnityEngine
             }
             root.transform.DetachFromParent();
 
-            Exception first = null;
             foreach ((MonoBehaviour mb, bool wasEnabled) in behaviours)
             {
-                // Each call runs before the ?? so a failure does not skip later callbacks.
-                Exception e = wasEnabled ? SendMessage(mb, "OnDisable") : null;
-                first = first ?? e;
-                e = SendMessage(mb, "OnDestroy");
-                first = first ?? e;
-            }
-            // Like Unity, one failing callback does not stop the others; the first failure surfaces.
-            if (first != null)
-            {
-                ExceptionDispatchInfo.Capture(first).Throw();
-            }
-        }
-
-        private static void DestroyComponent(Component c)
-        {
-            bool wasEnabled = c is Behaviour b && b.enabled && c.gameObject != null && c.gameObject.activeInHierarchy;
-            c.destroyed = true;
-            if (c.gameObject != null)
-            {
-                c.gameObject.components.Remove(c);
-            }
-            if (c is MonoBehaviour mb)
-            {
-                Exception first = wasEnabled ? SendMessage(mb, "OnDisable") : null;
-                Exception e = SendMessage(mb, "OnDestroy");
-                first = first ?? e;
-                if (first != null)
+                if (wasEnabled)
                 {
-                    ExceptionDispatchInfo.Capture(first).Throw();
+                    SendMessage(mb, "OnDisable");
                 }
+                SendMessage(mb, "OnDestroy");
             }
         }
 
-        // Calls the most-derived parameterless method of that name, public or not; returns its failure.
-        private static Exception SendMessage(MonoBehaviour target, string method)
+        // Calls the most-derived parameterless method of that name, public or not.
+        private static void SendMessage(MonoBehaviour target, string method)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -112,12 +68,12 @@ namespace UnityEngine
                     }
                     catch (TargetInvocationException e)
                     {
-                        return e.InnerException;
+                        // The callback's own failure shows, not reflection's wrapper.
+                        ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                     }
-                    return null;
+                    return;
                 }
             }
-            return null;
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stands in for Unity's Object.Instantiate: copies a GameObject hierarchy (or a component's
-// hierarchy), and points references inside the copy at the copied objects, as Unity does.
+// Stands in for Unity's Object.Instantiate: copies a GameObject hierarchy and points references
+// inside the copy at the copied objects, as Unity does. The mod only ever copies GameObjects.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,68 +11,45 @@ namespace UnityEngine
     {
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T copy = CloneOf(original, out Transform root);
-            if (root != null)
-            {
-                root.SetParent(parent, false);
-                root.position = position;
-                root.rotation = rotation;
-            }
-            return copy;
+            Transform root = CloneOf(original);
+            root.SetParent(parent, false);
+            root.position = position;
+            root.rotation = rotation;
+            return (T)(Object)root.gameObject;
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
-            Transform source = RootTransformOf(original);
-            T copy = CloneOf(original, out Transform root);
-            if (root != null)
+            Transform source = ((GameObject)(Object)original).transform;
+            Transform root = CloneOf(original);
+            if (instantiateInWorldSpace)
             {
-                if (instantiateInWorldSpace)
-                {
-                    // The copy starts at the original's world pose, then keeps it under the parent.
-                    root.localPosition = source.position;
-                    root.localRotation = source.rotation;
-                    root.localScale = source.lossyScale;
-                    root.SetParent(parent, true);
-                }
-                else
-                {
-                    root.SetParent(parent, false);
-                }
+                // The copy starts at the original's world pose, then keeps it under the parent.
+                root.localPosition = source.position;
+                root.localRotation = source.rotation;
+                root.localScale = source.lossyScale;
+                root.SetParent(parent, true);
             }
-            return copy;
+            else
+            {
+                root.SetParent(parent, false);
+            }
+            return (T)(Object)root.gameObject;
         }
 
-        private static Transform RootTransformOf(Object original)
+        // Returns the root of the copied hierarchy.
+        private static Transform CloneOf(Object original)
         {
-            if (original is GameObject go)
-            {
-                return go.transform;
-            }
-            return original is Component c ? c.transform : null;
-        }
-
-        // Returns the copy of original; root is the copied hierarchy's root (null for plain assets).
-        private static T CloneOf<T>(T original, out Transform root) where T : Object
-        {
-            GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (sourceGo == null)
-            {
-                root = null;
-                Object asset = original.CloneShallow();
-                asset.name = original.name + "(Clone)";
-                return (T)asset;
-            }
+            GameObject source = (GameObject)original;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             List<Component> copies = new List<Component>();
-            GameObject copyGo = CopyTree(sourceGo, map, copies);
-            copyGo.name = sourceGo.name + "(Clone)";
+            GameObject copy = CopyTree(source, map, copies);
+            copy.name = source.name + "(Clone)";
             foreach (Component c in copies)
             {
                 RemapFields(c, map);
             }
-            root = copyGo.transform;
-            return (T)map[original];
+            return copy.transform;
         }
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map, List<Component> copies)
