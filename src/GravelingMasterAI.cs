@@ -957,9 +957,9 @@ public partial class GravelingMasterAI : SpectreEnemyAI
 
                         if (addToArrayIndex[batcher] >= arrayLength)
                         {
-                            // When a column reaches 40 rows, the method returns at once, so later
-                            // batchers are neither scanned nor reset during this call.
-                            return true;
+                            // A column holds 40 rows, so its further matches are skipped; later
+                            // batchers are still scanned and every column is reset below.
+                            break;
                         }
                     }
                     else

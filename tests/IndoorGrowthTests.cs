@@ -270,12 +270,15 @@ namespace Spectre.Tests
             Assert.False(enemy.GetAllPlantPositionsInRadius(Vector3.zero, 5f, true));
             Assert.All(enemy.moldPositions.Cast<int>(), cell => Assert.Equal(-1, cell));
 
-            // A full column ends the call: later columns are neither filled nor cleared.
+            // A full column stops at 40 rows; later columns are still filled, and a stale row cleared.
             Assert.True(enemy.plantBatchers[0].batchedPositions.Count > 40);
-            enemy.moldPositions[0, columns - 1] = 99;
+            enemy.moldPositions[39, columns - 1] = 99;
             Assert.True(enemy.GetAllPlantPositionsInRadius(point, 1000f, true));
-            Assert.Equal(Enumerable.Range(0, 40), Enumerable.Range(0, 40).Select(r => enemy.moldPositions[r, 0]));
-            Assert.Equal(99, enemy.moldPositions[0, columns - 1]);
+            for (int b = 0; b < columns; b++)
+            {
+                int found = System.Math.Min(enemy.plantBatchers[b].batchedPositions.Count, 40);
+                Assert.Equal(Enumerable.Range(0, found).Concat(Enumerable.Repeat(-1, 40 - found)), Enumerable.Range(0, 40).Select(r => enemy.moldPositions[r, b]));
+            }
         }
 
         [Fact]
