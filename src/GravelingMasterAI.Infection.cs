@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.VFX;
 using GameNetcodeStuff;
 using DunGen.Tags;
 using DunGen;
@@ -23,15 +24,15 @@ public partial class GravelingMasterAI : SpectreEnemyAI {
 /// Runs on every peer except the sender. tileAtIndex indexes the full AllTiles list of this
 /// client's dungeon, so it only picks the same tile when this client's AllTiles has the same order.
 /// </summary>
-[global::Unity.Netcode.Rpc(SendTo.NotMe)]
+[Rpc(SendTo.NotMe)]
 public void SyncAddGrowthTileRpc(int tileAtIndex, Vector3 doorPos)
 {
-    RuntimeDungeon runtimeDungeon = global::UnityEngine.Object.FindObjectOfType<RuntimeDungeon>();
+    RuntimeDungeon runtimeDungeon = FindObjectOfType<RuntimeDungeon>();
     // When there is no dungeon, or it has no tiles, the growth tile is dropped after logging and
     // GrowthTiles is left unchanged.
     if (runtimeDungeon == null || runtimeDungeon.Generator.CurrentDungeon == null || runtimeDungeon.Generator.CurrentDungeon.AllTiles.Count <= 0)
     {
-        global::UnityEngine.Debug.LogError("Graveling plant growth AI: Error! Found no dungeon when syncing from host");
+        Debug.LogError("Graveling plant growth AI: Error! Found no dungeon when syncing from host");
     }
     else
     {
@@ -46,68 +47,68 @@ public void SyncAddGrowthTileRpc(int tileAtIndex, Vector3 doorPos)
 /// chosen by gotRoomTile. The lists must be built exactly as on the sender for the index to land on
 /// the same tile.
 /// </summary>
-[global::Unity.Netcode.Rpc(SendTo.NotMe)]
+[Rpc(SendTo.NotMe)]
 public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool gotRoomTile)
 {
-    RuntimeDungeon runtimeDungeon = global::UnityEngine.Object.FindObjectOfType<RuntimeDungeon>();
+    RuntimeDungeon runtimeDungeon = FindObjectOfType<RuntimeDungeon>();
     if (runtimeDungeon == null || runtimeDungeon.Generator.CurrentDungeon == null || runtimeDungeon.Generator.CurrentDungeon.AllTiles.Count <= 0)
     {
-        global::UnityEngine.Debug.LogError("Graveling growth AI: Error! Found no dungeon when syncing from host");
+        Debug.LogError("Graveling growth AI: Error! Found no dungeon when syncing from host");
         return;
     }
-    // list collects room tiles, plus cave tiles when currentDungeonType is 4; list2 collects every
-    // other tile.
-    List<Tile> list = new List<Tile>();
-    List<Tile> list2 = new List<Tile>();
+    // roomTiles collects room tiles, plus cave tiles when currentDungeonType is 4; otherTiles
+    // collects every other tile.
+    List<Tile> roomTiles = new List<Tile>();
+    List<Tile> otherTiles = new List<Tile>();
     // The loop bound is MainPathTiles.Count while the tiles are read from AllTiles, so only that
     // many leading AllTiles entries are sorted.
     for (int i = 0; i < runtimeDungeon.Generator.CurrentDungeon.MainPathTiles.Count; i++)
     {
         if ((RoundManager.Instance.currentDungeonType == 4 && runtimeDungeon.Generator.CurrentDungeon.AllTiles[i].Tags.Tags.Contains(CaveTileTag)) || runtimeDungeon.Generator.CurrentDungeon.AllTiles[i].Tags.Tags.Contains(RoomTileTag))
         {
-            list.Add(runtimeDungeon.Generator.CurrentDungeon.AllTiles[i]);
+            roomTiles.Add(runtimeDungeon.Generator.CurrentDungeon.AllTiles[i]);
         }
         else
         {
-            list2.Add(runtimeDungeon.Generator.CurrentDungeon.AllTiles[i]);
+            otherTiles.Add(runtimeDungeon.Generator.CurrentDungeon.AllTiles[i]);
         }
     }
     // For dungeon type 0 the first non-room entry is always dropped; for type 3 it is dropped only
-    // when it is the first main-path tile. Dropping it shifts every list2 index down by one.
-    if (RoundManager.Instance.currentDungeonType == 0 || (RoundManager.Instance.currentDungeonType == 3 && list2[0] == RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon.MainPathTiles[0]))
+    // when it is the first main-path tile. Dropping it shifts every otherTiles index down by one.
+    if (RoundManager.Instance.currentDungeonType == 0 || (RoundManager.Instance.currentDungeonType == 3 && otherTiles[0] == RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon.MainPathTiles[0]))
     {
-        list2.RemoveAt(0);
+        otherTiles.RemoveAt(0);
     }
     // When the last room entry is the final main-path tile, it is excluded from room picks; if
     // that leaves the list empty, nothing is synced.
-    if (gotRoomTile && list[list.Count - 1] == runtimeDungeon.Generator.CurrentDungeon.MainPathTiles[runtimeDungeon.Generator.CurrentDungeon.MainPathTiles.Count - 1])
+    if (gotRoomTile && roomTiles[roomTiles.Count - 1] == runtimeDungeon.Generator.CurrentDungeon.MainPathTiles[runtimeDungeon.Generator.CurrentDungeon.MainPathTiles.Count - 1])
     {
-        list.RemoveAt(list.Count - 1);
-        if (list.Count == 0)
+        roomTiles.RemoveAt(roomTiles.Count - 1);
+        if (roomTiles.Count == 0)
         {
-            global::UnityEngine.Debug.LogError("Graveling growth AI: Client found no room tiles after removing last room tile! Unable to sync");
+            Debug.LogError("Graveling growth AI: Client found no room tiles after removing last room tile! Unable to sync");
             return;
         }
     }
     if (gotRoomTile)
     {
         // Out-of-range indices are logged and ignored rather than clamped, so no tile is added.
-        if (tileAtIndex >= list.Count)
+        if (tileAtIndex >= roomTiles.Count)
         {
-            global::UnityEngine.Debug.LogError($"Graveling growth AI: Tile index synced from host ({tileAtIndex}) is greater than the amount of rooms on the main path! {list.Count} Cannot sync!");
+            Debug.LogError($"Graveling growth AI: Tile index synced from host ({tileAtIndex}) is greater than the amount of rooms on the main path! {roomTiles.Count} Cannot sync!");
         }
         else
         {
-            GrowthTiles.Add(new TileWithGrowth(list[tileAtIndex], TileCapacity, CaveTileTag, RoomTileTag, TunnelTileTag, doorPos));
+            GrowthTiles.Add(new TileWithGrowth(roomTiles[tileAtIndex], TileCapacity, CaveTileTag, RoomTileTag, TunnelTileTag, doorPos));
         }
     }
-    else if (tileAtIndex >= list2.Count)
+    else if (tileAtIndex >= otherTiles.Count)
     {
-        global::UnityEngine.Debug.LogError($"Graveling growth AI: Non-room tile index synced from host ({tileAtIndex}) is greater than the amount of tiles on the main path! {list2.Count} Cannot sync!");
+        Debug.LogError($"Graveling growth AI: Non-room tile index synced from host ({tileAtIndex}) is greater than the amount of tiles on the main path! {otherTiles.Count} Cannot sync!");
     }
     else
     {
-        GrowthTiles.Add(new TileWithGrowth(list2[tileAtIndex], TileCapacity, CaveTileTag, RoomTileTag, TunnelTileTag, doorPos));
+        GrowthTiles.Add(new TileWithGrowth(otherTiles[tileAtIndex], TileCapacity, CaveTileTag, RoomTileTag, TunnelTileTag, doorPos));
     }
 }
 
@@ -121,38 +122,38 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
     {
         if (runtimeDungeon == null || runtimeDungeon.Generator.CurrentDungeon == null || runtimeDungeon.Generator.CurrentDungeon.AllTiles.Count <= 0)
         {
-            global::UnityEngine.Debug.LogError("Graveling growth AI: Error! Found no dungeon when picking the starting tile");
+            Debug.LogError("Graveling growth AI: Error! Found no dungeon when picking the starting tile");
             return;
         }
         Dungeon dungeon = runtimeDungeon.Generator.CurrentDungeon;
-        List<Tile> list = new List<Tile>();
-        List<Tile> list2 = new List<Tile>();
+        List<Tile> roomTiles = new List<Tile>();
+        List<Tile> otherTiles = new List<Tile>();
         for (int i = 0; i < dungeon.MainPathTiles.Count; i++)
         {
             if ((RoundManager.Instance.currentDungeonType == 4 && dungeon.AllTiles[i].Tags.Tags.Contains(CaveTileTag)) || dungeon.AllTiles[i].Tags.Tags.Contains(RoomTileTag))
             {
-                list.Add(dungeon.AllTiles[i]);
+                roomTiles.Add(dungeon.AllTiles[i]);
             }
             else
             {
-                list2.Add(dungeon.AllTiles[i]);
+                otherTiles.Add(dungeon.AllTiles[i]);
             }
         }
-        if (RoundManager.Instance.currentDungeonType == 0 || (RoundManager.Instance.currentDungeonType == 3 && list2[0] == RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon.MainPathTiles[0]))
+        if (RoundManager.Instance.currentDungeonType == 0 || (RoundManager.Instance.currentDungeonType == 3 && otherTiles[0] == RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon.MainPathTiles[0]))
         {
-            list2.RemoveAt(0);
+            otherTiles.RemoveAt(0);
         }
         // The receiver drops the final main-path room only for a room pick, and refuses the sync when
         // that empties its list, so here an emptied room list falls back to the other tiles.
-        if (list.Count > 0 && list[list.Count - 1] == dungeon.MainPathTiles[dungeon.MainPathTiles.Count - 1])
+        if (roomTiles.Count > 0 && roomTiles[roomTiles.Count - 1] == dungeon.MainPathTiles[dungeon.MainPathTiles.Count - 1])
         {
-            list.RemoveAt(list.Count - 1);
+            roomTiles.RemoveAt(roomTiles.Count - 1);
         }
-        bool gotRoomTile = list.Count > 0;
-        List<Tile> candidates = gotRoomTile ? list : list2;
+        bool gotRoomTile = roomTiles.Count > 0;
+        List<Tile> candidates = gotRoomTile ? roomTiles : otherTiles;
         if (candidates.Count == 0)
         {
-            global::UnityEngine.Debug.LogError("Graveling growth AI: Error! Found no main-path tile to start growing in");
+            Debug.LogError("Graveling growth AI: Error! Found no main-path tile to start growing in");
             return;
         }
         int tileAtIndex = growthRandom.Next(0, candidates.Count);
@@ -183,13 +184,13 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
     /// </summary>
     private void IncreaseBackFlowers(int playerId)
     {
-	    PlayerControllerB playerControllerB = StartOfRound.Instance.allPlayerScripts[playerId];
+	    PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
 	    if (DebugEnemy)
 	    {
 		    Debug.Log($"Increase back flowers called for player #{playerId}");
 	    }
 	    PlayerInfection playerInfection = playerInfections[playerId];
-	    if (playerControllerB == GameNetworkManager.Instance.localPlayerController)
+	    if (player == GameNetworkManager.Instance.localPlayerController)
 	    {
 		    return;
 	    }
@@ -215,18 +216,18 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 	    {
 		    playerInfection.backFlowersScanNode.SetActive(true);
 	    }
-	    int num = 0;
-	    // num2 is 0 to 3, and the count check runs only after a renderer is enabled. So 0 and 1
+	    int revealed = 0;
+	    // toReveal is 0 to 3, and the count check runs only after a renderer is enabled. So 0 and 1
 	    // both reveal one flower, 2 reveals two and 3 reveals three. Once every renderer is
 	    // enabled, the loop changes nothing.
-	    int num2 = UnityEngine.Random.Range(0, 4);
+	    int toReveal = UnityEngine.Random.Range(0, 4);
 	    for (int i = 0; i < playerInfection.backFlowerRenderers.Length; i++)
 	    {
 		    if (!playerInfection.backFlowerRenderers[i].enabled)
 		    {
 			    playerInfection.backFlowerRenderers[i].enabled = true;
-			    num++;
-			    if (num >= num2)
+			    revealed++;
+			    if (revealed >= toReveal)
 			    {
 				    break;
 			    }
@@ -257,8 +258,7 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 	/// </summary>
 	public void InfectPlayers()
 	{
-		GravelingGrowingArea gravelingGrowingArea = areaOfEffect;
-		if (gravelingGrowingArea == GravelingGrowingArea.Interior)
+		if (areaOfEffect == GravelingGrowingArea.Interior)
 		{
             // Indoor scoring needs a living player inside with a known occlusion tile. Otherwise
             // nothing changes, not even the stood-in-weeds state.
@@ -268,69 +268,66 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
             }
 
             Tile tile = StartOfRound.Instance.occlusionCuller.currentTile;
-			// flag holds the local player's current infection. flag2 and flag3 are set together,
-			// only when the current tile matches a live growth tile with plants, and num is that
-			// tile's index.
-			bool flag = this.playerInfections[(int)GameNetworkManager.Instance.localPlayerController.playerClientId].infected;
-			bool flag2 = false;
-			bool flag3 = false;
-			int num = -1;
+			// inPlants is set only when the current tile matches a live growth tile with plants, and
+			// tileIndex is that tile's index.
+			bool infected = playerInfections[GameNetworkManager.Instance.localPlayerController.playerClientId].infected;
+			bool inPlants = false;
+			int tileIndex = -1;
 			for (int i = 0; i < GrowthTiles.Count; i++)
 			{
 				if (GrowthTiles[i].tile == tile && !GrowthTiles[i].eradicated && GrowthTiles[i].plantsInTile > 0)
 				{
-					flag2 = true;
-					flag3 = true;
-					num = i;
+					inPlants = true;
+					tileIndex = i;
 					break;
 				}
 			}
-			float num2 = 0f;
+			float exposure = 0f;
 
-            if (flag2)
+            if (inPlants)
             {
-				// num3 starts at 1000 squared units, so a nearest plant is only recorded within
-				// about 31.6 units; num4 counts plants within 10 units (squared 100).
-				float num3 = 1000f;
+				// nearestSqr starts at 1000 squared units, so a nearest plant is only recorded
+				// within about 31.6 units; nearbyPlants counts plants within 10 units (squared 100).
+				float nearestSqr = 1000f;
 				int index = -1;
-				float num4 = 0f;
-				for (int j = 0; j < GrowthTiles[num].plantPositions.Count; j++)
+				float nearbyPlants = 0f;
+				for (int j = 0; j < GrowthTiles[tileIndex].plantPositions.Count; j++)
 				{
-					float sqrMagnitude = (GameNetworkManager.Instance.localPlayerController.transform.position - GrowthTiles[num].plantPositions[j]).sqrMagnitude;
-					if (sqrMagnitude < num3)
+					float sqrMagnitude = (GameNetworkManager.Instance.localPlayerController.transform.position - GrowthTiles[tileIndex].plantPositions[j]).sqrMagnitude;
+					if (sqrMagnitude < nearestSqr)
 					{
-						num3 = sqrMagnitude;
+						nearestSqr = sqrMagnitude;
 						index = j;
 					}
 					if (sqrMagnitude < 100f)
 					{
-						num4 += 1f;
+						nearbyPlants += 1f;
 					}
 				}
-				// Density is num4 divided by min(40, TileCapacity), and Mathf.Lerp clamps t to
-				// 0..1. For example, capacity 20 with 10 nearby plants gives t = 0.5, halfway from
-				// 2 to maxInfectLerpIns.
-				float num5 = 40f;
+				// Density is nearbyPlants divided by min(40, TileCapacity), and Mathf.Lerp clamps t
+				// to 0..1. For example, capacity 20 with 10 nearby plants gives t = 0.5, halfway
+				// from 2 to maxInfectLerpIns.
+				float densityDivisor = 40f;
 				if (TileCapacity < 40)
 				{
-					num5 = (float)TileCapacity;
+					densityDivisor = TileCapacity;
 				}
-				num2 = Mathf.Clamp(Mathf.Lerp(2f, maxInfectLerpIns, num4 / num5), 0f, 100f);
-				num2 *= ChanceToInfectMultiplier;
-				if (!flag)
+				exposure = Mathf.Clamp(Mathf.Lerp(2f, maxInfectLerpIns, nearbyPlants / densityDivisor), 0f, 100f);
+				exposure *= ChanceToInfectMultiplier;
+				if (!infected)
 				{
 					// For uninfected players the score shrinks by up to a quarter as the infected
 					// share of living players grows: 1 of 4 infected gives Lerp(1, 0.75, 0.25) =
 					// 0.9375.
-					num2 *= Mathf.Lerp(1f, 0.75f, (float)numberOfInfected / (float)StartOfRound.Instance.livingPlayers);
+					exposure *= Mathf.Lerp(1f, 0.75f, numberOfInfected / (float)StartOfRound.Instance.livingPlayers);
 				}
 				if (index != -1)
 				{
-					float num6 = Vector3.Distance(GrowthTiles[num].plantPositions[index], GameNetworkManager.Instance.localPlayerController.transform.position);
+					float nearestDistance = Vector3.Distance(GrowthTiles[tileIndex].plantPositions[index], GameNetworkManager.Instance.localPlayerController.transform.position);
 					// Distance to the nearest plant scales the score from 3x at 0 units down to
 					// 0.015x at 10 or more; at 5 units the factor is about 1.51x.
-					num2 *= Mathf.Lerp(3f, 0.015f, Mathf.Clamp(num6 / 10f, 0f, 1f));
-					if (num6 < 8f && sporeAmbienceSource.isPlaying)
+					exposure *= Mathf.Lerp(3f, 0.015f, Mathf.Clamp(nearestDistance / 10f, 0f, 1f));
+					if (nearestDistance < 8f && sporeAmbienceSource.isPlaying)
 					{
 						// Near plants the ambience volume falls by at most Time.deltaTime per
 						// call.
@@ -344,42 +341,42 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 			// is floored at 0.35. Inside plants the floor is 1, so proximity can only raise the
 			// score. Example: outside plants, one infected player 3.5 units away gives 1.25 ×
 			// 1.175 ≈ 1.47.
-			bool flag4 = false;
+			bool proximityBaseSet = false;
             for (int k = 0; k < playerInfections.Length; k++)
             {
                 if (k != (int)GameNetworkManager.Instance.localPlayerController.playerClientId && 
                   playerInfections[k].infected)
                 {
-                    float num7 = Vector3.Distance(StartOfRound.Instance.allPlayerScripts[k].transform.position
+                    float distance = Vector3.Distance(StartOfRound.Instance.allPlayerScripts[k].transform.position
                         , GameNetworkManager.Instance.localPlayerController.transform.position);
-                    if (num7 < 7f)
+                    if (distance < 7f)
                     {
-                        if (!flag2 && !flag4)
+                        if (!inPlants && !proximityBaseSet)
                         {
-                            flag4 = true;
-                            num2 = 1.25f;
+                            proximityBaseSet = true;
+                            exposure = 1.25f;
                         }
-                        float num8 = 0.35f;
-                        if (flag3)
+                        float proximityFloor = 0.35f;
+                        if (inPlants)
                         {
-                            num8 = 1f;
+                            proximityFloor = 1f;
                         }
-                        num2 *= Mathf.Clamp(Mathf.Lerp(2f, 0.35f, Mathf.Clamp(num7 / 7f, 0f, 1f)), num8, 100f);
+                        exposure *= Mathf.Clamp(Mathf.Lerp(2f, 0.35f, Mathf.Clamp(distance / 7f, 0f, 1f)), proximityFloor, 100f);
                     }
                 }
             }
 
-            if (num2 != 0f && DebugEnemy)
+            if (exposure != 0f && DebugEnemy)
             {
-                SpectreMain.SpectreLog($"Indoor exposure: num={num2:F2}, inPlants={flag2}, immunityTimer={localPlayerImmunityTimer:F1}, stood={stoodInWeedsLastCheck}", LogType.Info);
+                SpectreMain.SpectreLog($"Indoor exposure: num={exposure:F2}, inPlants={inPlants}, immunityTimer={localPlayerImmunityTimer:F1}, stood={stoodInWeedsLastCheck}", LogType.Info);
             }
 
             // Warnings need a score of 1.5 or more and live plants in the tile. This check uses
             // the score before the health adjustments below.
-            if (num2 >= 1.5f && flag2)
+            if (exposure >= 1.5f && inPlants)
 			{
 				bool displayedWarning = false;
-				if (num2 >= 1.9f)
+				if (exposure >= 1.9f)
 				{
 					// The timers grow only on the second and later consecutive qualifying checks,
 					// because stoodInWeedsLastCheck is set after this test. When
@@ -418,7 +415,7 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 				// interval of totalTimeSpentInPlants, never going below 0;
 				// localPlayerImmunityTimer is not lowered here.
 				stoodInWeedsLastCheck = false;
-				if (playerInfections[(int)GameNetworkManager.Instance.localPlayerController.playerClientId].infected)
+				if (playerInfections[GameNetworkManager.Instance.localPlayerController.playerClientId].infected)
 				{
 					totalTimeSpentInPlants = Mathf.Max(0f, totalTimeSpentInPlants - InfectIntervalTime * 0.25f);
 				}
@@ -426,29 +423,29 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 
 			// Only uninfected players standing in live plants roll, so nearby infected players
 			// alone never cause an indoor infection.
-			if (!flag && flag2)
+			if (!infected && inPlants)
 			{
                 // Full health cuts the chance to 0.75x, health 60 or less raises it to 1.2x, and
                 // values in between leave it unchanged.
                 if (GameNetworkManager.Instance.localPlayerController.health == 100)
                 {
-                    num2 *= 0.75f;
+                    exposure *= 0.75f;
                 }
                 else if (GameNetworkManager.Instance.localPlayerController.health <= 60)
                 {
-                    num2 *= 1.2f;
+                    exposure *= 1.2f;
                 }
                 if (GameNetworkManager.Instance.localPlayerController.criticallyInjured && 
-					stoodInWeedsLastCheck && num2 >= 1.9f)
+					stoodInWeedsLastCheck && exposure >= 1.9f)
                 {
-					num2 *= 1.5f;
+					exposure *= 1.5f;
                 }
 				// When connectedPlayersAmount is 0 the timer must reach 7; otherwise it must
 				// exceed 4. After that gate the score is a percent chance, so a score of 1.9 means
 				// a 1.9% chance per call.
 				if ((StartOfRound.Instance.connectedPlayersAmount != 0 || localPlayerImmunityTimer >= 7f)
                     && (StartOfRound.Instance.connectedPlayersAmount <= 0 || localPlayerImmunityTimer > 4f) 
-					&& (UnityEngine.Random.Range(0f, 100f) < num2))
+					&& (UnityEngine.Random.Range(0f, 100f) < exposure))
                 {
 					// A severe infection always emits spores; otherwise spore emission is rolled
 					// separately.
@@ -464,7 +461,7 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 		}
 		// Outdoor scoring comes from GetOutdoorExposure; its effects on timers and warnings are
 		// left to ApplyExposure.
-		if (gravelingGrowingArea == GravelingGrowingArea.Exterior)
+		if (areaOfEffect == GravelingGrowingArea.Exterior)
 		{
             PlayerControllerB pl = GameNetworkManager.Instance.localPlayerController;
             if (pl.isPlayerDead || pl.isInsideFactory)
@@ -485,7 +482,7 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 		}
 		// Interior returns earlier and Exterior stops here, so only All continues and chooses a
 		// path on each call by where the player is.
-		if (gravelingGrowingArea != GravelingGrowingArea.All)
+		if (areaOfEffect != GravelingGrowingArea.All)
 		{
 			return;
 		}
@@ -505,139 +502,137 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
             // carry-weight multipliers before the infected-share and distance factors. The HUD
             // texts come from fields.
             Tile tile = StartOfRound.Instance.occlusionCuller.currentTile;
-            bool flag = playerInfections[GameNetworkManager.Instance.localPlayerController.playerClientId].infected;
-            bool flag2 = false;
-            bool flag3 = false;
-            int num = -1;
+            bool infected = playerInfections[GameNetworkManager.Instance.localPlayerController.playerClientId].infected;
+            bool inPlants = false;
+            int tileIndex = -1;
             for (int i = 0; i < GrowthTiles.Count; i++)
             {
                 if (GrowthTiles[i].tile == tile && !GrowthTiles[i].eradicated && GrowthTiles[i].plantsInTile > 0)
                 {
-                    flag2 = true;
-                    flag3 = true;
-                    num = i;
+                    inPlants = true;
+                    tileIndex = i;
                     break;
                 }
             }
 
-            float num2 = 0f;
-            if (flag2)
+            float exposure = 0f;
+            if (inPlants)
             {
-                float num3 = 1000f;
+                float nearestSqr = 1000f;
                 int index = -1;
-                float num4 = 0f;
-                for (int j = 0; j < GrowthTiles[num].plantPositions.Count; j++)
+                float nearbyPlants = 0f;
+                for (int j = 0; j < GrowthTiles[tileIndex].plantPositions.Count; j++)
                 {
-                    float sqrMagnitude = (GameNetworkManager.Instance.localPlayerController.transform.position - GrowthTiles[num].plantPositions[j]).sqrMagnitude;
-                    if (sqrMagnitude < num3)
+                    float sqrMagnitude = (GameNetworkManager.Instance.localPlayerController.transform.position - GrowthTiles[tileIndex].plantPositions[j]).sqrMagnitude;
+                    if (sqrMagnitude < nearestSqr)
                     {
-                        num3 = sqrMagnitude;
+                        nearestSqr = sqrMagnitude;
                         index = j;
                     }
                     if (sqrMagnitude < 100f)
                     {
-                        num4 += 1f;
+                        nearbyPlants += 1f;
                     }
                 }
-                float num5 = 40f;
+                float densityDivisor = 40f;
                 if (TileCapacity < 40)
                 {
-                    num5 = TileCapacity;
+                    densityDivisor = TileCapacity;
                 }
 
-                num2 = Mathf.Clamp(Mathf.Lerp(2f, maxInfectLerpIns, num4 / num5), 0f, 100f);
+                exposure = Mathf.Clamp(Mathf.Lerp(2f, maxInfectLerpIns, nearbyPlants / densityDivisor), 0f, 100f);
 
                 if (DebugEnemy)
                 {
-                    SpectreMain.SpectreLog($"infection num {num2} start", LogType.Info);
+                    SpectreMain.SpectreLog($"infection num {exposure} start", LogType.Info);
                 }
-                num2 *= ChanceToInfectMultiplier;
+                exposure *= ChanceToInfectMultiplier;
 
                 if (localPlayer.inVehicleAnimation)
                 {
-                    num2 *= vehicleChanceOfInfectMultiplier;
+                    exposure *= vehicleChanceOfInfectMultiplier;
                 }
 
                 if (localPlayer.physicsParent != null)
                 {
-                    num2 *= inPhysicsRegionInfectMultiplier;
+                    exposure *= inPhysicsRegionInfectMultiplier;
                 }
 
                 // Curves turn raw health and fearLevel into multipliers, so the shape of each
                 // curve decides how much these values move the chance.
-                num2 *= chanceToInfectBasedOnHealth.Evaluate(localPlayer.health);
-                num2 *= fearInfectMultiplier.Evaluate(StartOfRound.Instance.fearLevel);
+                exposure *= chanceToInfectBasedOnHealth.Evaluate(localPlayer.health);
+                exposure *= fearInfectMultiplier.Evaluate(StartOfRound.Instance.fearLevel);
 
                 if (localPlayer.isSprinting)
                 {
-                    num2 *= sprintingInfectMultiplier;
+                    exposure *= sprintingInfectMultiplier;
                 }
 
                 if (localPlayer.isCrouching)
                 {
-                    num2 *= crouchInfectMultiplier;
+                    exposure *= crouchInfectMultiplier;
                 }
 
                 if (localPlayer.isPlayerAlone)
                 {
-                    num2 *= aloneInfectMultiplier;
+                    exposure *= aloneInfectMultiplier;
                 }
 
                 if (localPlayer.isExhausted)
                 {
-                    num2 *= exhaustedInfectMultiplier;
+                    exposure *= exhaustedInfectMultiplier;
                 }
 
-                num2 *= playerWeightInfectMultiplierCurve.Evaluate(localPlayer.carryWeight);
-                if (!flag)
+                exposure *= playerWeightInfectMultiplierCurve.Evaluate(localPlayer.carryWeight);
+                if (!infected)
                 {
-                    num2 *= Mathf.Lerp(1f, 0.75f, (float)numberOfInfected / (float)StartOfRound.Instance.livingPlayers);
+                    exposure *= Mathf.Lerp(1f, 0.75f, numberOfInfected / (float)StartOfRound.Instance.livingPlayers);
                 }
                 if (index != -1)
                 {
-                    float num6 = Vector3.Distance(GrowthTiles[num].plantPositions[index], GameNetworkManager.Instance.localPlayerController.transform.position);
-                    num2 *= Mathf.Lerp(3f, 0.015f, Mathf.Clamp(num6 / 10f, 0f, 1f));
-                    if (num6 < 8f && sporeAmbienceSource.isPlaying)
+                    float nearestDistance = Vector3.Distance(GrowthTiles[tileIndex].plantPositions[index], GameNetworkManager.Instance.localPlayerController.transform.position);
+                    exposure *= Mathf.Lerp(3f, 0.015f, Mathf.Clamp(nearestDistance / 10f, 0f, 1f));
+                    if (nearestDistance < 8f && sporeAmbienceSource.isPlaying)
                     {
                         sporeAmbienceSource.volume = Mathf.MoveTowards(sporeAmbienceSource.volume, 0f, Time.deltaTime);
                     }
                 }
             }
 
-            bool flag4 = false;
+            bool proximityBaseSet = false;
             for (int k = 0; k < playerInfections.Length; k++)
             {
                 if (k != (int)GameNetworkManager.Instance.localPlayerController.playerClientId &&
                   playerInfections[k].infected)
                 {
-                    float num7 = Vector3.Distance(StartOfRound.Instance.allPlayerScripts[k].transform.position
+                    float distance = Vector3.Distance(StartOfRound.Instance.allPlayerScripts[k].transform.position
                         , GameNetworkManager.Instance.localPlayerController.transform.position);
-                    if (num7 < 7f)
+                    if (distance < 7f)
                     {
-                        if (!flag2 && !flag4)
+                        if (!inPlants && !proximityBaseSet)
                         {
-                            flag4 = true;
-                            num2 = 1.25f;
+                            proximityBaseSet = true;
+                            exposure = 1.25f;
                         }
-                        float num8 = 0.35f;
-                        if (flag3)
+                        float proximityFloor = 0.35f;
+                        if (inPlants)
                         {
-                            num8 = 1f;
+                            proximityFloor = 1f;
                         }
-                        num2 *= Mathf.Clamp(Mathf.Lerp(2f, 0.35f, Mathf.Clamp(num7 / 7f, 0f, 1f)), num8, 100f);
+                        exposure *= Mathf.Clamp(Mathf.Lerp(2f, 0.35f, Mathf.Clamp(distance / 7f, 0f, 1f)), proximityFloor, 100f);
                     }
                 }
             }
 
-            if (num2 != 0f && DebugEnemy)
+            if (exposure != 0f && DebugEnemy)
             {
-                SpectreMain.SpectreLog($"Indoor exposure: num={num2:F2}, inPlants={flag2}, immunityTimer={localPlayerImmunityTimer:F1}, stood={stoodInWeedsLastCheck}", LogType.Info);
+                SpectreMain.SpectreLog($"Indoor exposure: num={exposure:F2}, inPlants={inPlants}, immunityTimer={localPlayerImmunityTimer:F1}, stood={stoodInWeedsLastCheck}", LogType.Info);
             }
 
-            if (num2 >= 1.5f && flag2)
+            if (exposure >= 1.5f && inPlants)
             {
                 bool displayedWarning = false;
-                if (num2 >= 1.9f)
+                if (exposure >= 1.9f)
                 {
                     if (stoodInWeedsLastCheck)
                     {
@@ -668,32 +663,32 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
             else if (stoodInWeedsLastCheck)
             {
                 stoodInWeedsLastCheck = false;
-                if (playerInfections[(int)GameNetworkManager.Instance.localPlayerController.playerClientId].infected)
+                if (playerInfections[GameNetworkManager.Instance.localPlayerController.playerClientId].infected)
                 {
                     totalTimeSpentInPlants = Mathf.Max(0f, totalTimeSpentInPlants - InfectIntervalTime * 0.25f);
                 }
             }
 
-            if (!flag && flag2)
+            if (!infected && inPlants)
             {
                 // These fixed health steps apply on top of chanceToInfectBasedOnHealth above, so
                 // health affects this path through both.
                 if (GameNetworkManager.Instance.localPlayerController.health == 100)
                 {
-                    num2 *= 0.75f;
+                    exposure *= 0.75f;
                 }
                 else if (GameNetworkManager.Instance.localPlayerController.health <= 60)
                 {
-                    num2 *= 1.2f;
+                    exposure *= 1.2f;
                 }
                 if (GameNetworkManager.Instance.localPlayerController.criticallyInjured &&
-                    stoodInWeedsLastCheck && num2 >= 1.9f)
+                    stoodInWeedsLastCheck && exposure >= 1.9f)
                 {
-                    num2 *= 1.5f;
+                    exposure *= 1.5f;
                 }
                 if ((StartOfRound.Instance.connectedPlayersAmount != 0 || localPlayerImmunityTimer >= 7f)
                     && (StartOfRound.Instance.connectedPlayersAmount <= 0 || localPlayerImmunityTimer > 4f)
-                    && (UnityEngine.Random.Range(0f, 100f) < num2))
+                    && (UnityEngine.Random.Range(0f, 100f) < exposure))
                 {
                     bool infectedSeverly = UnityEngine.Random.Range(0, 100) < severeInfectionChance;
                     bool sporeEmission = infectedSeverly || UnityEngine.Random.Range(0, 100) < sporeEmissionChance;
@@ -730,11 +725,10 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
     /// </summary>
     private void ApplyExposure(float exposure, bool inPlants, bool infected)
     {
-        float num2 = exposure;
-        if (num2 >= 1.5f && inPlants)
+        if (exposure >= 1.5f && inPlants)
         {
             bool displayedWarning = false;
-            if (num2 >= 1.9f)
+            if (exposure >= 1.9f)
             {
                 // As indoors, the timers grow only from the second qualifying check in a row.
                 if (stoodInWeedsLastCheck)
@@ -775,19 +769,19 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
             PlayerControllerB pl = GameNetworkManager.Instance.localPlayerController;
             if (pl.health == 100)
             {
-                num2 *= 0.75f;
+                exposure *= 0.75f;
             }
             else if (pl.health <= 60)
             {
-                num2 *= 1.2f;
+                exposure *= 1.2f;
             }
-            if (pl.criticallyInjured && stoodInWeedsLastCheck && num2 >= 1.9f)
+            if (pl.criticallyInjured && stoodInWeedsLastCheck && exposure >= 1.9f)
             {
-                num2 *= 1.5f;
+                exposure *= 1.5f;
             }
             if ((StartOfRound.Instance.connectedPlayersAmount != 0 || localPlayerImmunityTimer >= 7f)
                 && (StartOfRound.Instance.connectedPlayersAmount <= 0 || localPlayerImmunityTimer > 4f)
-                && (UnityEngine.Random.Range(0f, 100f) < num2))
+                && (UnityEngine.Random.Range(0f, 100f) < exposure))
             {
                 bool infectedSeverly = UnityEngine.Random.Range(0, 100) < severeInfectionChance;
                 bool sporeEmission = infectedSeverly || UnityEngine.Random.Range(0, 100) < sporeEmissionChance;
@@ -823,7 +817,7 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
         if (playerInfection.faceSpores == null && faceSporesPrefab != null)
         {
             GameObject faceSpores = Instantiate(faceSporesPrefab, player.transform.position, Quaternion.identity, RoundManager.Instance.mapPropsContainer.transform);
-            playerInfection.faceSpores = faceSpores.GetComponent<global::UnityEngine.VFX.VisualEffect>();
+            playerInfection.faceSpores = faceSpores.GetComponent<VisualEffect>();
         }
         if (player == GameNetworkManager.Instance.localPlayerController && playerInfection.backFlowers == null)
         {
@@ -871,48 +865,49 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
 
         inPlants = closestDist < (10f*10f);
 
-        float num = 0f;
+        float exposure = 0f;
 
         if (inPlants)
         {
-            float num2 = 40f;
+            float densityDivisor = 40f;
             if (TileCapacity < 40)
             {
-                num2 = (float)TileCapacity;
+                densityDivisor = TileCapacity;
             }
             // Uses maxInfectLerpOut instead of the indoor maximum, with the same min(40,
             // TileCapacity) density divisor.
-            num = Mathf.Clamp(Mathf.Lerp(2f, maxInfectLerpOut, inRadCounter / num2), 0f, 100f);
-            num *= ChanceToInfectMultiplier;
+            exposure = Mathf.Clamp(Mathf.Lerp(2f, maxInfectLerpOut, inRadCounter / densityDivisor), 0f, 100f);
+            exposure *= ChanceToInfectMultiplier;
             if (!infected)
             {
-                num *= Mathf.Lerp(1f, 0.75f, numberOfInfected / (float)StartOfRound.Instance.livingPlayers);
+                exposure *= Mathf.Lerp(1f, 0.75f, numberOfInfected / (float)StartOfRound.Instance.livingPlayers);
             }
             // closestDist is squared, so it is square-rooted before the 3x-to-0.015x distance
             // scaling.
             float dist = Mathf.Sqrt(closestDist);
-            num *= Mathf.Lerp(3f, 0.015f, Mathf.Clamp(dist / 10f, 0f, 1f));
+            exposure *= Mathf.Lerp(3f, 0.015f, Mathf.Clamp(dist / 10f, 0f, 1f));
             if (dist < 8f && sporeAmbienceSource.isPlaying)
             {
                 sporeAmbienceSource.volume = Mathf.MoveTowards(sporeAmbienceSource.volume, 0f, Time.deltaTime);
             }
         }
 
-        // These multipliers run even outside plants, where num is 0, so they have no effect there.
-        if (pl.inVehicleAnimation) num *= vehicleChanceOfInfectMultiplier;
-        if (pl.physicsParent != null) num *= inPhysicsRegionInfectMultiplier;
-        num *= chanceToInfectBasedOnHealth.Evaluate(pl.health);
-        num *= fearInfectMultiplier.Evaluate(StartOfRound.Instance.fearLevel);
-        if (pl.isSprinting) num *= sprintingInfectMultiplier;
-        if (pl.isCrouching) num *= crouchInfectMultiplier;
-        if (pl.isPlayerAlone) num *= aloneInfectMultiplier;
-        if (pl.isExhausted) num *= exhaustedInfectMultiplier;
-        num *= playerWeightInfectMultiplierCurve.Evaluate(pl.carryWeight);
+        // These multipliers run even outside plants, where exposure is 0, so they have no effect
+        // there.
+        if (pl.inVehicleAnimation) exposure *= vehicleChanceOfInfectMultiplier;
+        if (pl.physicsParent != null) exposure *= inPhysicsRegionInfectMultiplier;
+        exposure *= chanceToInfectBasedOnHealth.Evaluate(pl.health);
+        exposure *= fearInfectMultiplier.Evaluate(StartOfRound.Instance.fearLevel);
+        if (pl.isSprinting) exposure *= sprintingInfectMultiplier;
+        if (pl.isCrouching) exposure *= crouchInfectMultiplier;
+        if (pl.isPlayerAlone) exposure *= aloneInfectMultiplier;
+        if (pl.isExhausted) exposure *= exhaustedInfectMultiplier;
+        exposure *= playerWeightInfectMultiplierCurve.Evaluate(pl.carryWeight);
         // Only the outdoor path scales by time of day, using currentDayTime through
         // outsideDaytimeInfectionCurve.
-        num *= outsideDaytimeInfectionCurve.Evaluate(TimeOfDay.Instance.currentDayTime);
+        exposure *= outsideDaytimeInfectionCurve.Evaluate(TimeOfDay.Instance.currentDayTime);
 
-        bool flag = false;
+        bool proximityBaseSet = false;
         for (int k = 0; k < playerInfections.Length; k++)
         {
             if (k != (int)pl.playerClientId && playerInfections[k].infected)
@@ -920,19 +915,19 @@ public void SyncAddInitialGrowthTileRpc(int tileAtIndex, Vector3 doorPos, bool g
                 float dist2 = Vector3.Distance(StartOfRound.Instance.allPlayerScripts[k].transform.position, plPos);
                 if (dist2 < 7f)
                 {
-                    if (!inPlants && !flag)
+                    if (!inPlants && !proximityBaseSet)
                     {
-                        flag = true;
+                        proximityBaseSet = true;
                         // Resetting to 1.25 discards every multiplier applied above, so outside
                         // plants only the proximity factors count.
-                        num = 1.25f;
+                        exposure = 1.25f;
                     }
-                    float num4 = inPlants ? 1f : 0.35f;
-                    num *= Mathf.Clamp(Mathf.Lerp(2f, 0.35f, Mathf.Clamp(dist2 / 7f, 0f, 1f)), num4, 100f);
+                    float proximityFloor = inPlants ? 1f : 0.35f;
+                    exposure *= Mathf.Clamp(Mathf.Lerp(2f, 0.35f, Mathf.Clamp(dist2 / 7f, 0f, 1f)), proximityFloor, 100f);
                 }
             }
         }
 
-        return num;
+        return exposure;
     }
 }
