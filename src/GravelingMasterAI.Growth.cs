@@ -23,8 +23,8 @@ namespace Spectre.Enemy
     {
         /// <summary>
         /// Walks GrowthTiles from previousTileIndex and, at most once per call, grows one plant or
-        /// makes one spread attempt. Each success sets flag or flag2, and the check at the top of
-        /// the next iteration stores that next index in previousTileIndex and returns. Because
+        /// makes one spread attempt. Each success sets plantGrown or spreadTried, and the check at the
+        /// top of the next iteration stores that next index in previousTileIndex and returns. Because
         /// those checks run at the top, the tile that grew a plant still gets its own spread check
         /// in the same iteration. Any continue in the placement steps also skips that tile's spread
         /// check.
@@ -35,10 +35,10 @@ namespace Spectre.Enemy
             {
                 SpectreMain.SpectreLog("GrowInTiles initiated.", LogType.Info);
             }
-            // flag means a plant was placed and flag2 that a spread roll passed; both are only
-            // acted on one iteration later.
-            bool flag = false;
-            bool flag2 = false;
+            // plantGrown means a plant was placed and spreadTried that a spread roll passed; both are
+            // only acted on one iteration later.
+            bool plantGrown = false;
+            bool spreadTried = false;
             // Reused as the candidate list of adjacent tiles during a spread attempt.
             List<Tile> list = new List<Tile>();
             // Keeps the last index visited so the reset after the loop can tell whether the sweep
@@ -58,7 +58,7 @@ namespace Spectre.Enemy
                     SpectreMain.SpectreLog("For-loop start", LogType.Info);
                 }
                 i = l;
-                if (flag == true)
+                if (plantGrown == true)
                 {
                     growingInTiles = false;
                     // Storing l rather than the acting tile's index makes the next call start at
@@ -66,11 +66,11 @@ namespace Spectre.Enemy
                     previousTileIndex = l;
                     if (DebugEnemy)
                     {
-                        SpectreMain.SpectreLog($"flag : {flag}; returning.", LogType.Info);
+                        SpectreMain.SpectreLog($"flag : {plantGrown}; returning.", LogType.Info);
                     }
                     return;//stop the routine, we grew a plant
                 }
-                if (flag2 == true)
+                if (spreadTried == true)
                 {
                     // A spread attempt ends the call the same way; if it added a tile at the end
                     // of GrowthTiles, l may already be that new tile's index, so the next call
@@ -78,13 +78,13 @@ namespace Spectre.Enemy
                     previousTileIndex = l;
                     if (DebugEnemy)
                     {
-                        SpectreMain.SpectreLog($"flag2 : {flag2}; returning.", LogType.Info);
+                        SpectreMain.SpectreLog($"flag2 : {spreadTried}; returning.", LogType.Info);
                     }
                     return;
                 }
                 // Default capacity is the tile's own tileCapacity, kept whenever none of the tag
                 // rules below apply.
-                int num = GrowthTiles[l].tileCapacity;
+                int capacity = GrowthTiles[l].tileCapacity;
                 // A full tile is not skipped here: it still goes through the capacity and spread
                 // checks below and only adds to minus.
                 if (GrowthTiles[l].plantsInTile >= maxPlantThreshold)
@@ -123,19 +123,19 @@ namespace Spectre.Enemy
                     // their multipliers.
                     if (GrowthTiles[l].tile.Tags.Tags.Contains(smallTileTag))
                     {
-                        num = TileCapacity / smallTilePlantDisiver;
+                        capacity = TileCapacity / smallTilePlantDisiver;
                     }
                     else if (GrowthTiles[l].tile.Tags.Tags.Contains(normalTileTag))
                     {
-                        num = TileCapacity;
+                        capacity = TileCapacity;
                     }
                     else if (GrowthTiles[l].tile.Tags.Tags.Contains(bigTileTag))
                     {
-                        num = TileCapacity * bigTilePlantMultiplier;
+                        capacity = TileCapacity * bigTilePlantMultiplier;
                     }
                     else if (GrowthTiles[l].tile.Tags.Tags.Contains(gigaTileTag))
                     {
-                        num = TileCapacity * gigaTilePlantMultiplier;
+                        capacity = TileCapacity * gigaTilePlantMultiplier;
                     }
                 }
                 else if (RoundManager.Instance.currentDungeonType == 4)
@@ -144,7 +144,7 @@ namespace Spectre.Enemy
                     // keep tileCapacity.
                     if (GrowthTiles[l].tile.Tags.Tags.Contains(CaveTileTag))
                     {
-                        num = TileCapacity / caveTilePlantDiviser;
+                        capacity = TileCapacity / caveTilePlantDiviser;
                     }
                 }
                 else if (GrowthTiles[l].tile.Tags.Tags.Contains(RoomTileTag) == false)
@@ -153,7 +153,7 @@ namespace Spectre.Enemy
                     // dungeon type 1, where tunnel-tagged tiles keep full capacity.
                     if (RoundManager.Instance.currentDungeonType != 1 || GrowthTiles[l].tile.Tags.Tags.Contains(TunnelTileTag) == false)
                     {
-                        num = TileCapacity / tunnelTilePlantDiviser;
+                        capacity = TileCapacity / tunnelTilePlantDiviser;
                     }
                 }
                 // Rolls 0 to 99, so GrowthChancePerInterval works as a percent: with 40, rolls 0
@@ -162,7 +162,7 @@ namespace Spectre.Enemy
 
                 // A plant grows only if the tile is under capacity, the roll passes and the tile
                 // isn't marked eradicated.
-                if (GrowthTiles[l].plantsInTile < num && num2 < GrowthChancePerInterval && !GrowthTiles[l].eradicated)
+                if (GrowthTiles[l].plantsInTile < capacity && num2 < GrowthChancePerInterval && !GrowthTiles[l].eradicated)
                 {
                     Vector3 vector;
                     // (0, -30, 0) marks a tile with no seed point yet. Spread tiles are created
@@ -249,19 +249,18 @@ namespace Spectre.Enemy
                             continue;
                         }
                     }
-                    int num5 = 0;
                     // With separate indoor and outdoor variants, indoor picks come from the front
                     // of plantPrefabs: 6 prefabs with 2 outdoor variants give indices 0 to 3, and
                     // index 0 is always allowed because max is at least 1.
                     int max = useDifferentPlantsForInAndOut ? Mathf.Max(1, plantPrefabs.Length - amountOfOutdoorPlantVariants) : plantPrefabs.Length;
-                    num5 = growthRandom.Next(0, max);
+                    int prefabIndex = growthRandom.Next(0, max);
                     // Each prefab's batcher is capped at 1000 positions; a full batcher moves on
                     // to the next tile.
-                    if (plantBatchers[num5].batchedPositions.Count >= 1000)
+                    if (plantBatchers[prefabIndex].batchedPositions.Count >= 1000)
                     {
                         if (DebugEnemy)
                         {
-                            SpectreMain.SpectreLog($"plantBatchers[{num5}].batchedPositions.Count > 1000; continuing.", LogType.Info);
+                            SpectreMain.SpectreLog($"plantBatchers[{prefabIndex}].batchedPositions.Count > 1000; continuing.", LogType.Info);
                         }
                         continue;
                     }
@@ -278,16 +277,16 @@ namespace Spectre.Enemy
 
                     // The kept normal's x and z are passed as Euler tilt angles; flat ground
                     // leaves them 0. Yaw is random from -180 to 179.
-                    GameObject gameObject2 = Instantiate(plantPrefabs[num5], value, Quaternion.Euler(normalized.x, (float)growthRandom.Next(-180, 180), normalized.z), null);
+                    GameObject plant = Instantiate(plantPrefabs[prefabIndex], value, Quaternion.Euler(normalized.x, growthRandom.Next(-180, 180), normalized.z), null);
                     // NextDouble * 0.6 lies in [0, 0.6); clamping gives [0.35, 0.6), and adding
                     // 0.75 gives a size factor from 1.1 up to 1.35. recentPlantSizeTarget later
                     // becomes this times 7.75, about 8.5 to 10.5.
-                    float num6 = Mathf.Clamp((float)(growthRandom.NextDouble() * 0.60000002384185791), 0.35f, 1f) + 0.75f;
+                    float sizeFactor = Mathf.Clamp((float)(growthRandom.NextDouble() * 0.6f), 0.35f, 1f) + 0.75f;
                     GrowthTiles[l].plantPositions.Add(value);//add the plants to a list
                     // The plant starts at a tenth of full scale. plantsInTile and
                     // lastPlantGrownPosition are updated right away, so the next roll sees the new
                     // count and chains from this point.
-                    gameObject2.transform.localScale = new Vector3(0.1f, 0.1f, 0.1f);
+                    plant.transform.localScale = new Vector3(0.1f, 0.1f, 0.1f);
                     GrowthTiles[l].plantsInTile++;
                     GrowthTiles[l].lastPlantGrownPosition = value;
 
@@ -305,12 +304,12 @@ namespace Spectre.Enemy
                     }
                     // The spore effect sits 0.75 above the plant and receives the tile's bounds
                     // center and size as VisualEffect properties.
-                    GameObject gameObject4 = Instantiate(gravelingSporesParticle, gameObject2.transform.position + Vector3.up * 0.75f, Quaternion.identity, null);
-                    indoorSpores.Add(gameObject4);
-                    gameObject4.transform.localScale = Vector3.one;
-                    gameObject4.transform.SetParent(GrowthTiles[l].particlesContainer.transform, true);
-                    gameObject4.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", GrowthTiles[l].tile.Bounds.center);
-                    gameObject4.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", GrowthTiles[l].tile.Bounds.size);
+                    GameObject spores = Instantiate(gravelingSporesParticle, plant.transform.position + Vector3.up * 0.75f, Quaternion.identity, null);
+                    indoorSpores.Add(spores);
+                    spores.transform.localScale = Vector3.one;
+                    spores.transform.SetParent(GrowthTiles[l].particlesContainer.transform, true);
+                    spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", GrowthTiles[l].tile.Bounds.center);
+                    spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", GrowthTiles[l].tile.Bounds.size);
                     
                     if (GrowthTiles[l].scanNodesContainer == null)//SCAN NODES
                     {
@@ -337,7 +336,7 @@ namespace Spectre.Enemy
                     bool flag5 = false;
                     for (int num7 = particlesTempArray.Count - 1; num7 >= 0; num7--)
                     {
-                        if ((gameObject4.transform.position - particlesTempArray[num7].position).sqrMagnitude <= 9f)
+                        if ((spores.transform.position - particlesTempArray[num7].position).sqrMagnitude <= 9f)
                         {
                             flag4 = true;
                             break;
@@ -348,7 +347,7 @@ namespace Spectre.Enemy
                     GrowthTiles[l].decalsContainer.GetComponentsInChildren(true, particlesTempArray);
                     for (int num8 = particlesTempArray.Count - 1; num8 >= 0; num8--)
                     {
-                        if ((gameObject4.transform.position - particlesTempArray[num8].position).sqrMagnitude <= 36f)
+                        if ((spores.transform.position - particlesTempArray[num8].position).sqrMagnitude <= 36f)
                         {
                             flag5 = true;
                             break;
@@ -361,14 +360,11 @@ namespace Spectre.Enemy
                     RaycastHit raycastHit;
                     if (Physics.Raycast(vector2, Vector3.down, out raycastHit, 1.5f, (int)growthMask, QueryTriggerInteraction.Ignore))
                     {
-                        RaycastHit raycastHit2 = raycastHit;
-                        if (raycastHit2.collider != null)
+                        if (raycastHit.collider != null)
                         {
-                            string tag = raycastHit2.collider.gameObject.tag;
-                            string text = tag;
                             // Only Concrete, Gravel, Rock and Tiles allow a crack; every other
                             // tag, including unlisted ones, suppresses it.
-                            switch (text)
+                            switch (raycastHit.collider.gameObject.tag)
                             {
                                 case "Slime":
                                     flag5 = true;
@@ -425,38 +421,38 @@ namespace Spectre.Enemy
                     if (!flag4)
                     {
                         // Scan nodes sit 0.35 above the spore and are tracked in indoorScanNodes.
-                        GameObject gameObject6 = UnityEngine.Object.Instantiate<GameObject>(scanNodePrefab, gameObject4.transform.position + Vector3.up * 0.35f, Quaternion.identity, null);
-                        gameObject6.transform.SetParent(GrowthTiles[l].scanNodesContainer.transform, true);
-                        indoorScanNodes.Add(gameObject6);
+                        GameObject scanNode = Instantiate(scanNodePrefab, spores.transform.position + Vector3.up * 0.35f, Quaternion.identity, null);
+                        scanNode.transform.SetParent(GrowthTiles[l].scanNodesContainer.transform, true);
+                        indoorScanNodes.Add(scanNode);
                     }
                     if (!flag5)
                     {
                         // Cracks lie flat with a random yaw and are scaled to a random 70 to 100
                         // percent of the prefab's size.
-                        GameObject gameObject9 = UnityEngine.Object.Instantiate<GameObject>(crackDecal, gameObject4.transform.position + Vector3.up * 0.35f, Quaternion.Euler(90f, UnityEngine.Random.Range(-360f, 360f), 0f), null);
-                        gameObject9.transform.localScale *= UnityEngine.Random.Range(0.7f, 1f);
-                        gameObject9.transform.SetParent(GrowthTiles[l].decalsContainer.transform, true);
-                        indoorDecals.Add(gameObject9);
+                        GameObject decal = Instantiate(crackDecal, spores.transform.position + Vector3.up * 0.35f, Quaternion.Euler(90f, UnityEngine.Random.Range(-360f, 360f), 0f), null);
+                        decal.transform.localScale *= UnityEngine.Random.Range(0.7f, 1f);
+                        decal.transform.SetParent(GrowthTiles[l].decalsContainer.transform, true);
+                        indoorDecals.Add(decal);
                     }
                     
                     // Other peers receive the prefab index, tile index, position, rotation, size
                     // factor and whether a scan node and crack were made, so they can mirror this
                     // plant.
-                    SyncSpawnPlantRpc(num5, l, value, gameObject2.transform.rotation, num6, !flag4, !flag5);
+                    SyncSpawnPlantRpc(prefabIndex, l, value, plant.transform.rotation, sizeFactor, !flag4, !flag5);
                     // Runs before growingPlant is overwritten, so it still sees the previous
                     // plant's entry.
                     QuickFinishGrowingPlant();
                     // The batcher returns the mesh and child slot of the new plant; with the
                     // prefab index, this triple is what growingPlant holds.
-                    var (mesh_index, child_index) = plantBatchers[num5].AddToBatchedChildren(gameObject2.GetComponent<MeshFilter>(), true, l);
-                    growingPlant = (mesh_index, child_index, num5);
-                    recentPlantSizeTarget = num6 * 7.75f;
+                    var (mesh_index, child_index) = plantBatchers[prefabIndex].AddToBatchedChildren(plant.GetComponent<MeshFilter>(), true, l);
+                    growingPlant = (mesh_index, child_index, prefabIndex);
+                    recentPlantSizeTarget = sizeFactor * 7.75f;
                     growingRecentPlant = true;
                     recentPlantPosition = value;
                     plantAudio.transform.position = value;
                     plantAudio.pitch = UnityEngine.Random.Range(0.8f, 1.2f);
                     plantAudio.Play();
-                    flag = true;
+                    plantGrown = true;
                 }
 
                 //determine if we can grow on additional tiles
@@ -470,18 +466,18 @@ namespace Spectre.Enemy
                 else
                 {
                     // Spread chance rises with how full the tile is: Lerp from -12 to 14 on
-                    // plantsInTile / num, floored at baseSpreadChance. With num 20, 10 plants give
-                    // 1 and 20 plants give 14; Lerp clamps its ratio, so overfull tiles also give
+                    // plantsInTile / capacity, floored at baseSpreadChance. With capacity 20, 10
+                    // plants give 1 and 20 plants give 14; Lerp clamps its ratio, so overfull tiles also give
                     // 14. Spreading is only tried with at least 7 plants and cannotSpread unset.
-                    float num3 = Mathf.Clamp(Mathf.Lerp(-12f, 14f, (float)GrowthTiles[l].plantsInTile / (float)num), baseSpreadChance, 100f);
+                    float spreadChance = Mathf.Clamp(Mathf.Lerp(-12f, 14f, (float)GrowthTiles[l].plantsInTile / (float)capacity), baseSpreadChance, 100f);
                     if (GrowthTiles.Count >= 6)
                     {
                         // With six or more growth tiles the chance drops to two thirds, so 14
                         // becomes 9.24.
-                        num3 *= 0.66f;
+                        spreadChance *= 0.66f;
                     }
                     // Passes when a roll in [0, 100) is at or below the chance.
-                    if ((float)growthRandom.NextDouble() * 100f > num3)
+                    if ((float)growthRandom.NextDouble() * 100f > spreadChance)
                     {
                         if (DebugEnemy)
                         {
@@ -490,9 +486,9 @@ namespace Spectre.Enemy
                     }
                     else
                     {
-                        // flag2 is set before any candidate is found, so even an attempt that
-                        // finds no tile ends this call.
-                        flag2 = true;
+                        // spreadTried is set before any candidate is found, so even an attempt
+                        // that finds no tile ends this call.
+                        spreadTried = true;
                         IEnumerable<Tile> adjacentTiles = GrowthTiles[l].tile.GetAdjacentTiles();
                         list?.Clear();
                         foreach (Tile item in adjacentTiles)
@@ -688,8 +684,8 @@ namespace Spectre.Enemy
                 {
                     if (useOutdoorPlantPositions)
                     {
-                        int aINode = UnityEngine.Random.Range(1, outdoorPlantPositions.Count);
-                        vector = outdoorPlantPositions[aINode];
+                        int plantIndex = UnityEngine.Random.Range(1, outdoorPlantPositions.Count);
+                        vector = outdoorPlantPositions[plantIndex];
                     }
                     // Each attempt searches a box of maxGrowthRangeOutside around the center using
                     // the current range. A point counts only if it isn't zero and isn't on a
@@ -756,76 +752,75 @@ namespace Spectre.Enemy
                         normalized = hit.normal;
                     }
                 }
-                int num7 = 0;
                 // With separate variants, outdoor picks come from the last
                 // amountOfOutdoorPlantVariants prefabs: 6 prefabs with 2 outdoor variants give 4
                 // or 5.
-                num7 = ((!useDifferentPlantsForInAndOut) ? growthRandom.Next(0, plantPrefabs.Length) : growthRandom.Next(plantPrefabs.Length - amountOfOutdoorPlantVariants, plantPrefabs.Length));
+                int prefabIndex = ((!useDifferentPlantsForInAndOut) ? growthRandom.Next(0, plantPrefabs.Length) : growthRandom.Next(plantPrefabs.Length - amountOfOutdoorPlantVariants, plantPrefabs.Length));
                 // Unlike indoors, a full batcher ends the outdoor try outright.
-                if (plantBatchers[num7].batchedPositions.Count >= 1000)
+                if (plantBatchers[prefabIndex].batchedPositions.Count >= 1000)
                 {
                     return;
                 }
-                GameObject val = Instantiate(plantPrefabs[num7], vector3, Quaternion.Euler(normalized.x, (float)growthRandom.Next(-180, 180), normalized.z), null);
-                outdoorPlants.Add(val);
+                GameObject plant = Instantiate(plantPrefabs[prefabIndex], vector3, Quaternion.Euler(normalized.x, growthRandom.Next(-180, 180), normalized.z), null);
+                outdoorPlants.Add(plant);
                 outdoorPlantPositions.Add(vector3);
                 // The search range widens with the plant count using integer division: range 3
                 // with 9 plants becomes 3 + 2 = 5, clamped to between 1 and maxRange.
                 range = Mathf.Clamp(range + outdoorPlantPositions.Count / 4, 1f, maxRange);
-                float num8 = Mathf.Clamp((float)(growthRandom.NextDouble() * 0.60000002384185791), 0.35f, 1f) + 0.75f;
-                val.transform.localScale = new Vector3(0.1f, 0.1f, 0.1f);
-                GameObject gameObject = Instantiate(gravelingSporesParticle, val.transform.position + Vector3.up * 0.75f, Quaternion.identity, null);
-                outdoorSpore.Add(gameObject);
-                gameObject.transform.localScale = Vector3.one;
+                float sizeFactor = Mathf.Clamp((float)(growthRandom.NextDouble() * 0.6f), 0.35f, 1f) + 0.75f;
+                plant.transform.localScale = new Vector3(0.1f, 0.1f, 0.1f);
+                GameObject spores = Instantiate(gravelingSporesParticle, plant.transform.position + Vector3.up * 0.75f, Quaternion.identity, null);
+                outdoorSpore.Add(spores);
+                spores.transform.localScale = Vector3.one;
 
                 // Outdoor spores get bounds centered on themselves with size 100 on each axis,
                 // since no tile bounds apply.
-                Vector3 IDKlocalScale = new Vector3(100f, 100f, 100f);
-                gameObject.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", gameObject.transform.position);
-                gameObject.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", IDKlocalScale);
+                Vector3 sporeBoundsSize = new Vector3(100f, 100f, 100f);
+                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsCenter", spores.transform.position);
+                spores.GetComponent<VisualEffect>().SetVector3("RoomBoundsSize", sporeBoundsSize);
 
                 
-                bool num9 = false;
-                bool num10 = false;
+                bool skipScanNode = false;
+                bool skipDecal = false;
                 // Scan nodes and decals are each thinned to about one per 7 plants. With 1 node,
                 // plant counts 2 to 7 add none and the 8th adds one; the very first plant always
                 // gets both.
                 if (outdoorScanNodes.Count * 7 < outdoorPlantPositions.Count)
                 {
-                    num9 = false;
+                    skipScanNode = false;
                 }
                 else
                 {
-                    num9 = true;
+                    skipScanNode = true;
                 }
                 if (outdoorDecals.Count * 7 < outdoorPlantPositions.Count)
                 {
-                    num10 = false;
+                    skipDecal = false;
                 }
                 else
                 {
-                    num10 = true;
+                    skipDecal = true;
                 }
                 //SCAN NODES
-                if (!num9)
+                if (!skipScanNode)
                 {
-                    GameObject gameObject2 = UnityEngine.Object.Instantiate(scanNodePrefab, gameObject.transform.position + Vector3.up * 0.35f, Quaternion.identity, null);
-                    outdoorScanNodes.Add(gameObject2);
+                    GameObject scanNode = Instantiate(scanNodePrefab, spores.transform.position + Vector3.up * 0.35f, Quaternion.identity, null);
+                    outdoorScanNodes.Add(scanNode);
                 }
                 //DECALS
-                if (!num10)
+                if (!skipDecal)
                 {
-                    GameObject gameObject2 = UnityEngine.Object.Instantiate(crackDecal, gameObject.transform.position + Vector3.up * 0.35f, Quaternion.Euler(90f, UnityEngine.Random.Range(-360f, 360f), 0f), null);
-                    gameObject2.transform.localScale *= UnityEngine.Random.Range(0.7f, 1f);
-                    outdoorDecals.Add(gameObject2);
+                    GameObject decal = Instantiate(crackDecal, spores.transform.position + Vector3.up * 0.35f, Quaternion.Euler(90f, UnityEngine.Random.Range(-360f, 360f), 0f), null);
+                    decal.transform.localScale *= UnityEngine.Random.Range(0.7f, 1f);
+                    outdoorDecals.Add(decal);
                 }
                 // A tile index of -1 marks this as an outdoor plant for the peers.
-                SyncSpawnPlantRpc(num7, -1, vector3, val.transform.rotation, num8, !num9, !num10);
+                SyncSpawnPlantRpc(prefabIndex, -1, vector3, plant.transform.rotation, sizeFactor, !skipScanNode, !skipDecal);
                 QuickFinishGrowingPlant();
-                var (mesh_index, child_index) = plantBatchers[num7].AddToBatchedChildren(val.GetComponent<MeshFilter>(), true, -1);
-                KeepTilesAligned(plantBatchers[num7]);
-                growingPlant = (mesh_index, child_index, num7);
-                recentPlantSizeTarget = num8 * 7.75f;
+                var (mesh_index, child_index) = plantBatchers[prefabIndex].AddToBatchedChildren(plant.GetComponent<MeshFilter>(), true, -1);
+                KeepTilesAligned(plantBatchers[prefabIndex]);
+                growingPlant = (mesh_index, child_index, prefabIndex);
+                recentPlantSizeTarget = sizeFactor * 7.75f;
                 growingRecentPlant = true;
                 recentPlantPosition = vector3;
                 plantAudio.transform.position = vector3;

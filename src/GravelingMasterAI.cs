@@ -302,11 +302,11 @@ public partial class GravelingMasterAI : SpectreEnemyAI
         }
 
         // Every cell starts at -1 so no slot reads as a valid plant index before a query fills it.
-        for (int plants = 0; plants < plantBatchers.Length; plants++)
+        for (int batcher = 0; batcher < plantBatchers.Length; batcher++)
         {
-            for (int positions = 0; positions < moldPositions.GetLength(0); positions++)
+            for (int row = 0; row < moldPositions.GetLength(0); row++)
             {
-                moldPositions[positions, plants] = -1;
+                moldPositions[row, batcher] = -1;
             }
         }
 
