@@ -659,7 +659,7 @@ public partial class GravelingMasterAI : SpectreEnemyAI
 
         // Death animation 200 skips this check, as does a death with no waiting enemy or no enemy
         // type.
-        if (deathAnimation != 200 && player != null && player.enemyWaitingForBodyRagdoll != null && player.enemyWaitingForBodyRagdoll.enemyType != null && player.enemyWaitingForBodyRagdoll != null)
+        if (deathAnimation != 200 && player != null && player.enemyWaitingForBodyRagdoll != null && player.enemyWaitingForBodyRagdoll.enemyType != null)
         {
             if (player.enemyWaitingForBodyRagdoll.enemyType.enemyName == "MouthDog" ||
                 player.enemyWaitingForBodyRagdoll.enemyType.enemyName == "Rattle Rat" || player.enemyWaitingForBodyRagdoll.enemyType.enemyName == "Arctic Ravager")
